@@ -72,7 +72,7 @@ namespace PortailBureau
         private readonly List<Ragdoll> rags = new List<Ragdoll>();
         private readonly Portal[] portals = new Portal[2];
         private readonly DesktopIcons icons = new DesktopIcons();
-        private readonly List<Rectangle> solids = new List<Rectangle>();
+        private List<Rectangle> solids = new List<Rectangle>();
         private readonly Random rnd = new Random();
         private readonly HashSet<Keys> held = new HashSet<Keys>();
         private readonly SolidBrush br = new SolidBrush(Color.White);
