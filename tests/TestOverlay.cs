@@ -19,9 +19,11 @@ namespace PortailBureau.Tests
     {
         const BindingFlags F = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         public readonly string Dir;
+        readonly bool ownDir;
 
         public TestOverlay(string dir = null, bool show = true) : base(false)
         {
+            ownDir = dir == null;
             Dir = dir ?? Path.Combine(Path.GetTempPath(), "pb_test_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             Set("savePath", Path.Combine(Dir, "sauvegarde.txt"));
@@ -81,7 +83,7 @@ namespace PortailBureau.Tests
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            try { Directory.Delete(Dir, true); } catch { }
+            if (ownDir) try { Directory.Delete(Dir, true); } catch { }
         }
     }
 }
