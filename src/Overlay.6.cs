@@ -285,8 +285,9 @@ namespace PortailBureau
         public string SelfTestMore()
         {
             StringBuilder sb = new StringBuilder();
-            // Saving goes to a temp file so the test does not overwrite the real save.
+            // Saving goes to temp files so the test does not overwrite the real save or profile.
             savePath = Path.Combine(Path.GetTempPath(), "portail_test_save.txt");
+            profPath = Path.Combine(Path.GetTempPath(), "portail_test_profil.txt");
             sfx.Muted = true;
             tray.Visible = false;
             tool = 0;
