@@ -269,7 +269,7 @@ namespace PortailBureau
             if (saveT <= 0) { saveT = 30; SaveGame(false); }
             slowAuto -= dt; flashT -= dt * .9;
             if (nukeShakeT > 0) { nukeShakeT -= dt; shake = Math.Max(shake, 6 + 30 * nukeShakeT / 2.6); }
-            if (demo) Demo(dt);
+            if (demo) { Demo(dt); if (IsDisposed) return; }   // la demo se ferme apres 10 s
 
             double sdt = dt * TimeScale();
             time += sdt;
