@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -21,6 +23,9 @@ namespace PortailBureau.Tests
         public void CtrlS_saves_tiles_objects_and_ragdolls_that_a_new_overlay_loads_equal()
         {
             string dir = NewDir();
+            // une culture a virgule decimale ne doit rien changer au fichier
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
             try
             {
                 List<Obj> objs;
@@ -33,6 +38,7 @@ namespace PortailBureau.Tests
                     a.Press(MouseButtons.Left, 300, 300); a.Run(1 / 64.0); a.Release(MouseButtons.Left);
                     a.Key(Keys.A);
                     a.MouseTo(500, 200); a.Key(Keys.B);
+                    a.Get<List<Obj>>("objs")[0].VX = 250;
                     a.MouseTo(700, 200); a.Key(Keys.T); a.Key(Keys.F);
                     a.MouseTo(900, 200); a.Key(Keys.D3); a.Key(Keys.N);
                     a.Run(0.2);
@@ -65,7 +71,7 @@ namespace PortailBureau.Tests
                     Assert.Equal(grid.Cast<byte>(), b.Get<byte[,]>("grid").Cast<byte>());
                 }
             }
-            finally { Directory.Delete(dir, true); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; Directory.Delete(dir, true); }
         }
 
         [Fact]
@@ -97,10 +103,12 @@ namespace PortailBureau.Tests
                 using (TestOverlay a = new TestOverlay(dir))
                 {
                     p = a.Get<Profile>("prof");
-                    p.Xp = 37; p.Streak = 4; p.Coins = 1234;
+                    p.Xp = 37; p.Streak = 4; p.Coins = 1234; p.Level = 9;
                     p.Hat = "cap"; p.Sword = "laser"; p.PortalSet = "vert";
                     p.Day = "2025-1-2"; p.LastDaily = "2025-1-1";
-                    p.Owned["sword"].Add("laser"); p.Owned["portal"].Add("vert"); p.Owned["item"].Add("Mega");
+                    p.Owned["sword"].Add("laser"); p.Owned["portal"].Add("vert");
+                    // au niveau 9, les objets speciaux sont tous gagnes (SyncUnlocks les donnerait au chargement)
+                    p.Owned["item"].AddRange(a.Get<Kind[]>("UnlockKind").Select(k => k.ToString()));
                     p.Stats["tnt"] = 12; p.Stats["chests"] = 3;
                     p.Ach.Add("boum"); p.Ach.Add("coffres");
                     p.Quests.Add(new Quest { S = "tnt", N = 5, T = "Fais sauter 5 TNT, vite : c'est l'heure", Done = true });
