@@ -296,8 +296,9 @@ namespace PortailBureau
             if (m.Msg == 0x104 || m.Msg == 0x100)    // WM_SYSKEYDOWN / WM_KEYDOWN
             {
                 // Bit 30 of lParam is set when the key was already down, so auto-repeat messages
-                // are dropped and a held key fires its action only once.
-                if (((Int64)m.LParam & (1 << 30)) != 0) return;   // auto-repeat ignore
+                // are dropped and a held key fires its action only once. Mono sets it on every key
+                // down, so there only the held set of OnKeyDown drops the repeats.
+                if (((Int64)m.LParam & (1 << 30)) != 0 && Type.GetType("Mono.Runtime") == null) return;   // auto-repeat ignore
             }
             // WM_HOTKEY with id 1 is the F8 hotkey registered in OnHandleCreated; it toggles play
             // even while the overlay is click-through and not focused.
