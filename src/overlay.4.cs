@@ -430,9 +430,9 @@ namespace PortailBureau
             {
                 int t = grid[gx, gy]; if (t == 0) continue;
                 double d = Math.Sqrt((gx * TS + 20 - cx) * (gx * TS + 20 - cx) + (gy * TS + 20 - cy) * (gy * TS + 20 - cy));
-                // Stone (1) resists more: it breaks only within 25% of R (55% for a nuke), while
+                // Stone (1) resists more: it breaks only within 20% of R (55% for a nuke), while
                 // other tiles break within 45% (75% for a nuke).
-                double dist = t == 1 ? R * (nuke ? 0.55 : 0.25) : R * (nuke ? 0.75 : 0.45);
+                double dist = t == 1 ? R * (nuke ? 0.55 : 0.2) : R * (nuke ? 0.75 : 0.45);
                 if (d < dist) BreakTile(gx, gy, true);
             }
     }
