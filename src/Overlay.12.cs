@@ -58,7 +58,7 @@ namespace PortailBureau
 
         /// <summary>
         /// The presses: jump (twice in the air), sword, portal. Moving is read each frame by
-        /// DuoControl, so its keys are only swallowed here. Mono reports both shifts as ShiftKey.
+        /// DuoControl, so its keys are only swallowed here. Both shifts arrive as Keys.ShiftKey.
         /// </summary>
         bool DuoKey(Keys k)
         {
