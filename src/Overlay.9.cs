@@ -71,10 +71,14 @@ namespace PortailBureau
             if (py < 0) r.Ground = true;
         }
 
-        // Ecarte deux articulations trop proches (les genoux, les pieds) jusqu'a d.
+        // Ecarte deux articulations trop proches (les genoux, les pieds) jusqu'a d. Des jambes
+        // croisees (b du mauvais cote du tronc, par rapport a la pose de repos) peuvent se croiser
+        // a nouveau : sinon, debout, StandUp les tire l'une contre l'autre et le corps glisse.
         void MinDist(Ragdoll r, int a, int b, double d)
         {
             double dx = r.X[b] - r.X[a], dy = r.Y[b] - r.Y[a];
+            double ux = r.X[2] - r.X[1], uy = r.Y[2] - r.Y[1];
+            if (dx * uy - dy * ux < 0) return;
             if (dx * dx + dy * dy < d * d) Stick(r, a, b, d);
         }
 
@@ -172,11 +176,12 @@ namespace PortailBureau
                         {
                             double dx = a.X[i] - b.X[j], dy = a.Y[i] - b.Y[j], rr = PR[i] + PR[j];
                             double d2 = dx * dx + dy * dy;
-                            if (d2 >= rr * rr || d2 < 0.000001) continue;
+                            if (d2 >= rr * rr) continue;
                             double wa = Pinned(a, i) ? 0 : mb / (ma + mb), wb = Pinned(b, j) ? 0 : ma / (ma + mb);
                             if (wa == 0 && wb == 0) continue;
                             if (wa == 0) wb = 1; else if (wb == 0) wa = 1;
-                            double d = Math.Sqrt(d2), nx = dx / d, ny = dy / d, over = rr - d;
+                            // Deux corps poses au meme endroit : ils s'ecartent a l'horizontale.
+                            double d = Math.Sqrt(d2), nx = d > 0.000001 ? dx / d : 1, ny = d > 0.000001 ? dy / d : 0, over = rr - d;
                             a.X[i] += nx * over * wa; a.Y[i] += ny * over * wa;
                             b.X[j] -= nx * over * wb; b.Y[j] -= ny * over * wb;
                             double vrel = (a.VX[i] - b.VX[j]) * nx + (a.VY[i] - b.VY[j]) * ny;
