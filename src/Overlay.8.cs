@@ -21,7 +21,7 @@ namespace PortailBureau
             "Clic milieu ou E maintenu : attraper, lacher pour lancer",
             "#Objets",
             "B : bloc     T : TNT     K : nuke     P : pluie de blocs",
-            "W : Mega TNT   C : bombe a fragmentation   V : fusee   Y : trou noir  (niveaux ou boutique)",
+            "W : Mega TNT   C : bombe grappe   V : fusee   Y : trou noir  (niveaux ou boutique)",
             "F : allumer la bombe la plus proche     X : tout allumer",
             "N : bonhomme     1-8 ou molette : sa matiere",
             "Suppr : effacer ce qui est sous la souris",
@@ -53,7 +53,7 @@ namespace PortailBureau
             double R = o.K == Kind.Mega ? 340 : o.K == Kind.Mini ? 100 : o.K == Kind.Rocket ? 220 : o.K == Kind.Cluster ? 150 : 190;
             Explode(o.X, o.Y, R, o);
             if (o.K != Kind.Cluster) return;
-            // La bombe a fragmentation lance six minis en eventail vers le haut ; leurs meches
+            // La bombe grappe lance six minis en eventail vers le haut ; leurs meches
             // sont decalees pour qu'elles sautent l'une apres l'autre.
             for (int i = 0; i < 6; i++)
             {

@@ -120,7 +120,7 @@ namespace PortailBureau.Tests
         }
 
         [Fact]
-        public void LaBombeAFragmentationLanceSixMinisQuiSautentToutes()
+        public void LaBombeGrappeLanceSixMinisQuiSautentToutes()
         {
             using (var o = new TestOverlay())
             {
