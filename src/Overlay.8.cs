@@ -150,7 +150,7 @@ namespace PortailBureau
             }
         }
 
-        // Dessine Mega, Mini, Fusee, Fragmentation et Trou dans la boite o.W x o.H centree sur
+        // Dessine Mega, Mini, Fusee, Grappe et Trou dans la boite o.W x o.H centree sur
         // (o.X, o.Y), avec les seuls champs de o : la boutique s'en sert aussi pour ses icones.
         void DrawSpecial(Obj o)
         {
