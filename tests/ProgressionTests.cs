@@ -53,7 +53,7 @@ namespace PortailBureau.Tests
                 Assert.Equal(60, Prof(o).Coins);
                 Assert.False(o.Get<bool>("revealOn"));
                 Assert.False(Prof(o).Stats.ContainsKey("chests"));
-                Assert.Equal(1, Prof(o).Owned["sword"].Count);
+                Assert.Single(Prof(o).Owned["sword"]);
             }
         }
 

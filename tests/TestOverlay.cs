@@ -63,7 +63,7 @@ namespace PortailBureau.Tests
         public void Down(Keys k) { OnKeyDown(new KeyEventArgs(k)); }
         public void Up(Keys k) { OnKeyUp(new KeyEventArgs(k)); }
 
-        public void Click(MouseButtons b, double x, double y)
+        public new void Click(MouseButtons b, double x, double y)
         {
             MouseTo(x, y);
             OnMouseDown(new MouseEventArgs(b, 1, (int)x, (int)y, 0));
