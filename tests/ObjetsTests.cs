@@ -35,6 +35,16 @@ namespace PortailBureau.Tests
         }
         static string Read(string f) { return File.Exists(f) ? File.ReadAllText(f) : ""; }
 
+        // F8 tel que le serveur X le voit, puis la boucle de messages jusqu'a ce que le mode change (2 s au plus).
+        static bool F8(TestOverlay o)
+        {
+            bool before = o.Get<bool>("play");
+            System.Diagnostics.Process.Start("xdotool", "key F8").WaitForExit();
+            for (DateTime end = DateTime.Now.AddSeconds(2); o.Get<bool>("play") == before && DateTime.Now < end; System.Threading.Thread.Sleep(10))
+                Application.DoEvents();
+            return o.Get<bool>("play");
+        }
+
         [Fact]
         public void BTKApparaissentSousLaSourisEtPFaitPleuvoirDixBlocs()
         {
@@ -228,7 +238,7 @@ namespace PortailBureau.Tests
         }
 
         [Fact]
-        public void HMontreLAideQuiCiteLesTouchesEtEchapLaCacheAvantDeQuitterLeJeu()
+        public void HMontreLAideQuiCiteLesTouchesEchapLaCacheAvantDeQuitterLeJeuEtF8LeRamene()
         {
             using (var o = new TestOverlay())
             {
@@ -243,6 +253,9 @@ namespace PortailBureau.Tests
                 Assert.True(o.Get<bool>("play"));
                 o.Key(Keys.Escape);
                 Assert.False(o.Get<bool>("play"));
+                // F8 ramene le jeu, puis le bureau
+                Assert.True(F8(o));
+                Assert.False(F8(o));
             }
         }
 
