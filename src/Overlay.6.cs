@@ -259,6 +259,7 @@ namespace PortailBureau
             if (rag != null)
             {
                 rag.Dizzy = 2.5;
+                rag.Calm = 0;
                 // Every one of the 11 ragdoll points is thrown upward and scattered sideways.
                 for (int i = 0; i < 11; i++)
                 {

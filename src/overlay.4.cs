@@ -214,7 +214,7 @@ namespace PortailBureau
                 double w = i == hitI ? 1.0 : 0.45;
                 g_.VX[i] += vx * k * w; g_.VY[i] += (vy * k - 200 / m.Mass) * w;
             }
-            g_.ImpactT = 0.18;
+            g_.ImpactT = 0.18; g_.Calm = 0;
             if (sp > 800) g_.Dizzy = 1.5; else g_.Surprise = 1.0;
             if (m.Fx == 5) PlayImpact("clang"); if (m.Fx == 7) PlayImpact("boing");
             CardboardHit(g_.X[hitI], g_.Y[hitI], sp); Stat("sword");

@@ -358,11 +358,24 @@ namespace PortailBureau.Tests
             using (var o = new TestOverlay())
             {
                 Obj b = OnFloor(o, Keys.B, 600);
+                // un bonhomme en bois debout depuis plusieurs secondes
+                o.Key(Keys.D2);
+                o.MouseTo(1200, Floor(o) - 40);
+                o.Key(Keys.N);
+                Ragdoll r = o.Get<List<Ragdoll>>("rags")[0];
+                o.Run(6);
                 o.Key(Keys.A);
                 // la lame tourne dans le sens des aiguilles d'une montre : a gauche, elle monte
                 o.Click(MouseButtons.Left, 700, b.Y);
                 o.Run(0.3);
                 Assert.True(b.Y < Floor(o) - 100, "bloc a " + b.Y);
+                // le coup tournant du clic droit le lance aussi
+                double x = r.X[2], y = r.Y[2], d = 0;
+                o.MouseTo(x - 80, y);
+                o.Run(0.1);
+                o.Click(MouseButtons.Right, x - 80, y);
+                for (int i = 0; i < 40; i++) { o.Run(1 / 64.0); d = Math.Max(d, Math.Abs(r.X[2] - x) + Math.Abs(r.Y[2] - y)); }
+                Assert.True(d > 100, "bonhomme deplace de " + d);
             }
         }
 
