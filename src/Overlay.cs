@@ -160,6 +160,15 @@ namespace PortailBureau
         public Overlay(Boolean demo)
         {
             this.demo = demo;
+            // The demo saves to temp files, as the self-test does, so it leaves the player's save
+            // and profile alone; it starts from none, so a previous demo's debris does not show.
+            if (demo)
+            {
+                savePath = Path.Combine(Path.GetTempPath(), "portail_demo_save.txt");
+                profPath = Path.Combine(Path.GetTempPath(), "portail_demo_profil.txt");
+                File.Delete(savePath);
+                File.Delete(profPath);
+            }
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;

@@ -20,7 +20,7 @@ namespace PortailBureau.Tests
         static void CtrlS(TestOverlay o) { o.Key(Keys.S | Keys.Control); }
 
         [Fact]
-        public void CtrlS_saves_tiles_objects_and_ragdolls_that_a_new_overlay_loads_equal()
+        public void CtrlSSauveLesTuilesLesObjetsEtLesBonhommesQuUnNouvelOverlayRelitEgaux()
         {
             string dir = NewDir();
             // une culture a virgule decimale ne doit rien changer au fichier
@@ -75,7 +75,7 @@ namespace PortailBureau.Tests
         }
 
         [Fact]
-        public void Closing_saves_the_world_without_a_toast()
+        public void LaFermetureSauveLeMondeSansMessage()
         {
             string dir = NewDir();
             try
@@ -94,7 +94,7 @@ namespace PortailBureau.Tests
         }
 
         [Fact]
-        public void Profile_comes_back_equal_even_with_separators_in_the_quest_texts()
+        public void LeProfilRevientEgalMemeAvecDesSeparateursDansLesTextesDesQuetes()
         {
             string dir = NewDir();
             try
@@ -133,7 +133,7 @@ namespace PortailBureau.Tests
         }
 
         [Fact]
-        public void Without_a_file_or_with_an_unreadable_one_the_defaults_stand()
+        public void SansFichierOuAvecUnFichierIllisibleLesValeursParDefautRestent()
         {
             using (TestOverlay o = new TestOverlay())
             {
@@ -154,7 +154,7 @@ namespace PortailBureau.Tests
         }
 
         [Fact]
-        public void SelfTest_leaves_the_profile_file_as_it_was()
+        public void LAutoTestLaisseLeFichierDuProfilTelQuIlEtait()
         {
             using (TestOverlay o = new TestOverlay())
             {
@@ -164,6 +164,33 @@ namespace PortailBureau.Tests
                 o.SelfTestMore();
                 Assert.Equal(before, File.ReadAllText(path));
             }
+        }
+
+        [Fact]
+        public void LaDemoJoueSansToucherALaSauvegardeNiAuProfilDuJoueur()
+        {
+            string home = NewDir(), dir = Path.Combine(home, "PortailBureau");
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "sauvegarde.txt"), "o Block 900 300 0 0 False 0\n");
+            File.WriteAllText(Path.Combine(dir, "profil.txt"), "Xp 4\nCoins 62\n");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            try
+            {
+                using (Overlay d = new Overlay(true))
+                {
+                    d.Show();
+                    // la demo pose ses portails, blocs et TNT a 0,5 s
+                    for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end; Thread.Sleep(15)) Application.DoEvents();
+                    var objs = (List<Obj>)typeof(Overlay).GetField("objs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(d);
+                    Assert.Contains(objs, o => o.K == Kind.Tnt);
+                    Assert.DoesNotContain(objs, o => o.K == Kind.Block && o.X == 900);
+                    d.Close();
+                }
+                Assert.Equal("o Block 900 300 0 0 False 0\n", File.ReadAllText(Path.Combine(dir, "sauvegarde.txt")));
+                Assert.Equal("Xp 4\nCoins 62\n", File.ReadAllText(Path.Combine(dir, "profil.txt")));
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); Directory.Delete(home, true); }
         }
     }
 }
