@@ -9,7 +9,7 @@ namespace PortailBureau.Tests
     public class BonhommeTests
     {
         // Matiere au clavier (1 = carton, 3 = verre, 5 = metal), puis N a la souris.
-        static Ragdoll Spawn(TestOverlay o, Keys mat, double x, double y)
+        internal static Ragdoll Spawn(TestOverlay o, Keys mat, double x, double y)
         {
             o.Key(mat);
             o.MouseTo(x, y);

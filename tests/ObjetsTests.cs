@@ -359,10 +359,7 @@ namespace PortailBureau.Tests
             {
                 Obj b = OnFloor(o, Keys.B, 600);
                 // un bonhomme en bois debout depuis plusieurs secondes
-                o.Key(Keys.D2);
-                o.MouseTo(1200, Floor(o) - 40);
-                o.Key(Keys.N);
-                Ragdoll r = o.Get<List<Ragdoll>>("rags")[0];
+                Ragdoll r = BonhommeTests.Spawn(o, Keys.D2, 1200, Floor(o) - 40);
                 o.Run(6);
                 o.Key(Keys.A);
                 // la lame tourne dans le sens des aiguilles d'une montre : a gauche, elle monte
