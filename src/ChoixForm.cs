@@ -132,7 +132,7 @@ namespace PortailBureau
 
             using (Font name = new Font("Segoe UI", 12, FontStyle.Bold))
             using (Font desc = new Font("Segoe UI", 8.5f))
-            using (SolidBrush db = new SolidBrush(Color.FromArgb(159, 176, 195)))
+            using (SolidBrush db = new SolidBrush(Color.FromArgb(159, 176, 195)), gold = new SolidBrush(Color.FromArgb(255,210,90)))
             {
                 for (int i = 0; i < Cards.Length; i++)
                 {
@@ -149,13 +149,14 @@ namespace PortailBureau
                         // so its upper corners follow the border.
                         DrawPreview(g, Cards[i][0], new Rectangle(r.X, r.Y, r.Width, (int)(r.Height*0.52f)));
                         g.Clip = old;
+                        old.Dispose();
                         using (Pen p = new Pen(i==hover ? Color.FromArgb(255,210,90) : Color.FromArgb(43,58,79), i==hover?Px(3):Px(2))) g.DrawPath(p, gp);
                     }
                     // Text starts just below the preview, using the same 0.52 ratio so it never
                     // overlaps the image.
                     float ty = r.Y + r.Height*0.52f + Px(6);
                     // Card 0 gets a gold title to stand out from the others.
-                    g.DrawString(Cards[i][1], name, i==0?new SolidBrush(Color.FromArgb(255,210,90)):Brushes.White, r.X+Px(10), ty);
+                    g.DrawString(Cards[i][1], name, i==0?gold:Brushes.White, r.X+Px(10), ty);
                     g.DrawString(Cards[i][2], desc, db, new RectangleF(r.X+Px(10), ty+Px(24), r.Width-Px(18), Px(44)));
                 }
             }

@@ -221,7 +221,6 @@ namespace PortailBureau
 
         void RefreshIcons()
         {
-            List<Rectangle> found = new List<Rectangle>();
             if (!IsHandleCreated)
             {
                 // Les solides sont siamois, que les icônes soient relevées ou pas.

@@ -35,7 +35,7 @@ namespace PortailBureau
             g.ResetTransform();
             // Clip and transform are reset each frame because earlier draws may have left them
             // set.
-            g.Clip = new Region();
+            g.ResetClip();
             // SourceCopy makes Clear write fully transparent pixels instead of blending onto the
             // old frame.
             g.CompositingMode = CompositingMode.SourceCopy;

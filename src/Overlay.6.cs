@@ -577,8 +577,10 @@ namespace PortailBureau
             // The frame is drawn on a transparent premultiplied bitmap, then laid over a sky
             // colour and a floor strip so the saved image has a background.
             Bitmap frame = new Bitmap(W, H, PixelFormat.Format32bppPArgb);
+            var keep = g;
             g = Graphics.FromImage(frame);
             Render();
+            g.Dispose(); g = keep;
             Bitmap shot = new Bitmap(W, H);
             using (Graphics sg = Graphics.FromImage(shot))
             {
@@ -588,6 +590,7 @@ namespace PortailBureau
                 sg.DrawImage(frame, 0, 0);
             }
             shot.Save(Path.Combine(Path.GetTempPath(), name));
+            shot.Dispose(); frame.Dispose();
         }
 
         void DrawWeatherBack()

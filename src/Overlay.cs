@@ -72,6 +72,7 @@ namespace PortailBureau
         private readonly List<Ragdoll> rags = new List<Ragdoll>();
         private readonly Portal[] portals = new Portal[2];
         private readonly DesktopIcons icons = new DesktopIcons();
+        private List<Rectangle> found = new List<Rectangle>();   // les icones vues au dernier regard reussi
         private List<Rectangle> solids = new List<Rectangle>();
         private readonly Random rnd = new Random();
         private readonly HashSet<Keys> held = new HashSet<Keys>();
@@ -410,7 +411,7 @@ namespace PortailBureau
         /// Losing focus means key-up events will not arrive, so held keys and the E grab are
         /// cleared to avoid stuck input.
         /// </summary>
-        protected override void OnDeactivate(EventArgs e) { base.OnDeactivate(e); held.Clear(); grabKey = false; }
+        protected override void OnDeactivate(EventArgs e) { base.OnDeactivate(e); held.Clear(); if (grabKey) { grabbed = null; grabRag = null; } grabKey = false; }
 
         protected override void OnKeyDown(KeyEventArgs e)
         {

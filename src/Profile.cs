@@ -16,6 +16,6 @@ namespace PortailBureau {
     /// Each equipped default (Hat "none", Sword "carton", PortalSet "classic") is seeded as owned
     /// here, so a fresh profile starts with its equipped cosmetics already in the matching list.
     /// </summary>
-    public Profile(){Owned["hat"]=new List<string>{"none","cap"};Owned["sword"]=new List<string>{"carton"};Owned["portal"]=new List<string>{"classic"};Owned["item"]=new List<string>();}
+    public Profile(){Owned["hat"]=new List<string>{"none"};Owned["sword"]=new List<string>{"carton"};Owned["portal"]=new List<string>{"classic"};Owned["item"]=new List<string>();}
   }
 }
