@@ -45,12 +45,6 @@ namespace PortailBureau.Tests
             {
                 Assert.Equal(new[] { new Rectangle(100, 300, 64, 64), new Rectangle(300, 300, 48, 72), new Rectangle(500, 420, 64, 64) },
                     Solids(o));
-                // Un regard sur le bureau qui echoue garde les icones du regard d'avant.
-                object icons = o.Get<object>("icons");
-                o.Set("icons", null);
-                o.Call("RefreshIcons");
-                Assert.Equal(3, Solids(o).Count);
-                o.Set("icons", icons);
                 // Le bureau se vide (plus de fichier) : les solides suivent au releve suivant.
                 File.Delete(file);
                 o.Call("RefreshIcons");

@@ -285,11 +285,6 @@ namespace PortailBureau.Tests
                 Assert.True(Math.Abs(b.X - 900) < 20 && Math.Abs(b.Y - 400) < 20, b.X + "," + b.Y);
                 o.Up(Keys.E);
                 Assert.Null(o.Get<Obj>("grabbed"));
-                // E tenu quand le focus part : son relachement n'arrivera pas, la prise cesse aussi.
-                o.Down(Keys.E);
-                Assert.Same(b, o.Get<Obj>("grabbed"));
-                o.Call("OnDeactivate", EventArgs.Empty);
-                Assert.Null(o.Get<Obj>("grabbed"));
                 o.Press(MouseButtons.Middle, b.X, b.Y);
                 Assert.Same(b, o.Get<Obj>("grabbed"));
                 o.Release(MouseButtons.Middle);

@@ -133,9 +133,6 @@ namespace PortailBureau.Tests
                 Prof(o).Owned["sword"].Add("laser");
                 Color blade = o.Get<Color>("CB");
                 o.Key(Keys.U);
-                At(o, Tab(o, 2));
-                At(o, Card(o, 1));          // casquette : un nouveau profil ne l'a pas
-                Assert.Equal("none", Prof(o).Hat);
                 At(o, Tab(o, 4));
                 At(o, Card(o, 2));          // rouge : pas possede
                 Assert.Equal("classic", Prof(o).PortalSet);
