@@ -106,10 +106,4 @@ namespace PortailBureau
         public int Rar;
         public Cosm(string type, string id, string name, int rar) { Type = type; Id = id; Name = name; Rar = rar; }
     }
-
-    class Stopwatch_
-    {
-        readonly System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
-        public double Now { get { return sw.Elapsed.TotalSeconds; } }
-    }
 }

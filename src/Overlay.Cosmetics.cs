@@ -66,7 +66,7 @@ namespace PortailBureau {
                 default: return new[] { Color.FromArgb(200, 152, 98), Color.FromArgb(120, 82, 46), Color.FromArgb(228, 192, 140) };
             }
         }
-        Color PCol(int i) { return prof.PortalSet == "rainbow" ? Hsv(uiClock.Now * 90 + i * 180) : PColOf(prof.PortalSet, i); }
+        Color PCol(int i) { return prof.PortalSet == "rainbow" ? Hsv(uiClock.Elapsed.TotalSeconds * 90 + i * 180) : PColOf(prof.PortalSet, i); }
         /// <summary>
         /// Full-saturation, full-value colour of a hue in degrees (any value, wrapped to 0-360).
         /// </summary>

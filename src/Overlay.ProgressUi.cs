@@ -202,7 +202,7 @@ namespace PortailBureau {
                 br.Color = HANDLE; g.FillRectangle(br, -12, -4.5f, 34, 9);
             } else if (type == "portal") {
                 for (int i = 0; i < 2; i++) {
-                    var c = id == "rainbow" ? Hsv(uiClock.Now * 90 + i * 180) : PColOf(id, i);
+                    var c = id == "rainbow" ? Hsv(uiClock.Elapsed.TotalSeconds * 90 + i * 180) : PColOf(id, i);
                     float x = (i == 0 ? -0.45f : 0.45f) * r.Width / 2;
                     br.Color = Color.FromArgb(11, 15, 26); g.FillEllipse(br, x - 7 * sc, -20 * sc * 0.9f, 14 * sc, 40 * sc * 0.9f);
                     using (var p = new Pen(c, 3.5f * sc / 2)) g.DrawEllipse(p, x - 7 * sc, -20 * sc * 0.9f, 14 * sc, 40 * sc * 0.9f);

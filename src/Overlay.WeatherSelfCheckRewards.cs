@@ -779,7 +779,7 @@ namespace PortailBureau
 
         void BoomReward(double x, double y, int hits)
         {
-            double now = uiClock.Now;
+            double now = uiClock.Elapsed.TotalSeconds;
             // Blasts within 1.4 s of the last one extend the combo; the payout multiplier is
             // capped at 6.
             combo = now - comboT < 1.4 ? combo + 1 : 1;

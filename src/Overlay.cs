@@ -99,7 +99,7 @@ namespace PortailBureau
         private Int32 panelOpen;
         private RectangleF panelRect;
         private String shopTab = "chests";
-        private Stopwatch_ uiClock = new Stopwatch_();
+        private Stopwatch uiClock = Stopwatch.StartNew();
         private Profile prof = new Profile();
         private Cosm revealPrize;
         private Int32 revealChest, revealRar, revealCoins;
