@@ -11,18 +11,18 @@ namespace PortailBureau
     {
         void Present()
         {
-            IntPtr screenDC = N.GetDC(IntPtr.Zero);
-            N.POINT dst = new N.POINT(scr.X, scr.Y);
-            N.POINT src = new N.POINT(0, 0);
-            N.SIZE size = new N.SIZE(W, H);
-            N.BLENDFUNCTION blend = new N.BLENDFUNCTION();
+            IntPtr screenDC = NativeMethods.GetDC(IntPtr.Zero);
+            NativeMethods.POINT dst = new NativeMethods.POINT(scr.X, scr.Y);
+            NativeMethods.POINT src = new NativeMethods.POINT(0, 0);
+            NativeMethods.SIZE size = new NativeMethods.SIZE(W, H);
+            NativeMethods.BLENDFUNCTION blend = new NativeMethods.BLENDFUNCTION();
             blend.BlendOp = 0;
             blend.SourceConstantAlpha = 255;
             blend.AlphaFormat = 1;
             // AlphaFormat 1 means the buffer is per-pixel premultiplied alpha, drawn at full
             // constant opacity. The final 2 selects alpha blending.
-            N.UpdateLayeredWindow(Handle, screenDC, ref dst, ref size, memDC, ref src, 0, ref blend, 2);
-            N.ReleaseDC(IntPtr.Zero, screenDC);
+            NativeMethods.UpdateLayeredWindow(Handle, screenDC, ref dst, ref size, memDC, ref src, 0, ref blend, 2);
+            NativeMethods.ReleaseDC(IntPtr.Zero, screenDC);
         }
 
         static System.Drawing.Color Light(System.Drawing.Color c)

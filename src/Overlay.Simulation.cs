@@ -262,7 +262,7 @@ namespace PortailBureau
             if (iconT <= 0) { iconT = 0.7; RefreshIcons(); }
             topT -= dt;
             // NOSIZE | NOMOVE | NOACTIVATE
-            if (topT <= 0) { topT = 2; N.SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010); }
+            if (topT <= 0) { topT = 2; NativeMethods.SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010); }
 
             saveT -= dt;
             if (saveT <= 0) { saveT = 30; SaveGame(false); }

@@ -81,7 +81,7 @@ namespace PortailBureau
                 case Keys.D0:
                 case Keys.NumPad0: PlayerPortal(1); return true;
                 case Keys.ShiftKey:
-                    if ((GetAsyncKeyState(0xA1) & 0x8000) == 0) return false;    // VK_RSHIFT
+                    if ((GetAsyncKeyState((int)Keys.RShiftKey) & 0x8000) == 0) return false;
                     PlayerPortal(1);
                     return true;
                 case Keys.Q:

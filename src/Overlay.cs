@@ -225,12 +225,12 @@ namespace PortailBureau
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            IntPtr screenDC = N.GetDC(IntPtr.Zero);
-            memDC = N.CreateCompatibleDC(screenDC);
-            N.ReleaseDC(IntPtr.Zero, screenDC);
+            IntPtr screenDC = NativeMethods.GetDC(IntPtr.Zero);
+            memDC = NativeMethods.CreateCompatibleDC(screenDC);
+            NativeMethods.ReleaseDC(IntPtr.Zero, screenDC);
 
-            var bi = new N.BITMAPINFOHEADER();
-            bi.biSize = (UInt32)Marshal.SizeOf(typeof(N.BITMAPINFOHEADER));
+            var bi = new NativeMethods.BITMAPINFOHEADER();
+            bi.biSize = (UInt32)Marshal.SizeOf(typeof(NativeMethods.BITMAPINFOHEADER));
             bi.biWidth = W;
             // A negative height makes the DIB top-down, so row 0 is the top of the screen and
             // pixel coordinates match the form's coordinates without flipping.
@@ -238,10 +238,10 @@ namespace PortailBureau
             bi.biPlanes = 1;
             bi.biBitCount = 32;
             IntPtr bits;
-            dib = N.CreateDIBSection(memDC, ref bi, 0, out bits, IntPtr.Zero, 0);
+            dib = NativeMethods.CreateDIBSection(memDC, ref bi, 0, out bits, IntPtr.Zero, 0);
             // The previously selected object is kept so it can be reselected before the DIB and DC
             // are deleted on close.
-            oldObj = N.SelectObject(memDC, dib);
+            oldObj = NativeMethods.SelectObject(memDC, dib);
             // The Bitmap wraps the DIB's own memory (stride W * 4 for 32 bits per pixel), so
             // drawing through g writes straight into the section selected in memDC; premultiplied
             // ARGB is the format per-pixel alpha layering expects.
@@ -250,7 +250,7 @@ namespace PortailBureau
 
 
             // F8 = basculer entre le bureau et le mode jeu
-            N.RegisterHotKey(Handle, 1, 0x4000, 0x77);
+            NativeMethods.RegisterHotKey(Handle, 1, 0x4000, (uint)Keys.F8);
             // The timer starts right after the canvas exists, so Frame never runs without g and
             // canvas.
             timer = new Timer();
@@ -278,7 +278,7 @@ namespace PortailBureau
             SaveGame(false);             // la fermeture ne doit jamais perdre la progression
             tray.Visible = false;
             tray.Dispose();
-            N.UnregisterHotKey(Handle, 1);
+            NativeMethods.UnregisterHotKey(Handle, 1);
             sfx.Close();
             // The cursor is shown again before exit so the desktop is not left without a pointer.
             if (cursorHidden) { Cursor.Show(); cursorHidden = false; }
@@ -287,9 +287,9 @@ namespace PortailBureau
             {
                 // The old object must be selected back into memDC before the DIB is deleted, since
                 // GDI will not delete a bitmap still selected into a DC.
-                N.SelectObject(memDC, oldObj);
-                N.DeleteObject(dib);
-                N.DeleteDC(memDC);
+                NativeMethods.SelectObject(memDC, oldObj);
+                NativeMethods.DeleteObject(dib);
+                NativeMethods.DeleteDC(memDC);
             }
             base.OnFormClosing(e);
         }
@@ -319,12 +319,12 @@ namespace PortailBureau
         private void SetPlay(Boolean p)
         {
             play = p;
-            var ex = N.GetWindowLong(Handle, -20);
+            var ex = NativeMethods.GetWindowLong(Handle, -20);
             // Toggling WS_EX_TRANSPARENT (0x20) on the extended style (-20) decides click-through:
             // in play mode it is removed so the overlay takes the mouse, in desktop mode it is set
             // so clicks reach the windows underneath.
             ex = p ? (ex & ~0x20) : (ex | 0x20);
-            N.SetWindowLong(Handle, -20, ex);
+            NativeMethods.SetWindowLong(Handle, -20, ex);
             if (p)
             {
                 // Cursor.Hide and Cursor.Show keep a display count, so the cursorHidden flag makes
@@ -332,7 +332,7 @@ namespace PortailBureau
                 // or doubles up.
                 if (!cursorHidden) { Cursor.Hide(); cursorHidden = true; }
                 Activate();
-                N.SetForegroundWindow(Handle);
+                NativeMethods.SetForegroundWindow(Handle);
                 ShowToast("Mode jeu  -  F8 ou Echap pour revenir au bureau");
             }
             else

@@ -51,7 +51,7 @@ namespace PortailBureau
             // on), and Play builds exactly this string. n must be at least 1, or the modulo in
             // Play divides by zero.
             for (int i = 0; i < n; i++)
-                N.mciSendString("open \"" + path + "\" type waveaudio alias pb_" + name + i, null, 0, IntPtr.Zero);
+                NativeMethods.mciSendString("open \"" + path + "\" type waveaudio alias pb_" + name + i, null, 0, IntPtr.Zero);
             pool[name] = n;
             next[name] = 0;
         }
@@ -66,12 +66,12 @@ namespace PortailBureau
             // so a sound can overlap itself up to n times before an instance is restarted from the
             // start.
             next[name] = (i + 1) % pool[name];
-            N.mciSendString("play pb_" + name + i + " from 0", null, 0, IntPtr.Zero);
+            NativeMethods.mciSendString("play pb_" + name + i + " from 0", null, 0, IntPtr.Zero);
         }
         /// <summary>
         /// This closes every MCI device the process has open, not only the pb_ aliases.
         /// </summary>
-        public void Close() { N.mciSendString("close all", null, 0, IntPtr.Zero); }
+        public void Close() { NativeMethods.mciSendString("close all", null, 0, IntPtr.Zero); }
 
         static void WriteWav(string path, float[] s)
         {
