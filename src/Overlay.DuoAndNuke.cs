@@ -208,21 +208,21 @@ namespace PortailBureau
             {
                 for (int s = 0; s < 2; s++)
                 {
-                    float gx = s == 0 ? 0 : W - 34;
-                    float gy = floorY - 230;
+                    float gx = s == 0 ? 0 : W - GOALW;
+                    float gy = floorY - GOALH;
                     br.Color = System.Drawing.Color.FromArgb(70, 255, 255, 255);
-                    g.FillRectangle(br, gx, gy, 34, 230);       // creux du but
+                    g.FillRectangle(br, gx, gy, GOALW, GOALH);       // creux du but
                     using (Pen gl = new Pen(System.Drawing.Color.FromArgb(150, 255, 255, 255), 1)) // filet
                     {
                         // The net is drawn with lines every 12 px inside the 34 × 230 goal
                         // opening.
-                        for (float yy = gy; yy < floorY; yy += 12) g.DrawLine(gl, gx, yy, gx + 34, yy);
-                        for (float xx = gx; xx <= gx + 34; xx += 12) g.DrawLine(gl, xx, gy, xx, floorY);
+                        for (float yy = gy; yy < floorY; yy += 12) g.DrawLine(gl, gx, yy, gx + GOALW, yy);
+                        for (float xx = gx; xx <= gx + GOALW; xx += 12) g.DrawLine(gl, xx, gy, xx, floorY);
                     }
                     br.Color = s == 0 ? BLUE : ORANGE;
-                    float px = s == 0 ? 34 : W - 34 - 6;
+                    float px = s == 0 ? GOALW : W - GOALW - 6;
                     g.FillRectangle(br, px, gy - 10, 6, 240);   // poteau
-                    g.FillRectangle(br, s == 0 ? 0 : W - 34 - 26, gy - 10, 60, 8);  // barre transversale
+                    g.FillRectangle(br, s == 0 ? 0 : W - GOALW - 26, gy - 10, 60, 8);  // barre transversale
                 }
             }
             else if (duo == 2)  // le noyau a defendre

@@ -193,7 +193,7 @@ namespace PortailBureau {
             } else if (type == "sword") {
                 var B = SwordCols(id);
                 g.RotateTransform(-45); g.ScaleTransform(sc * 0.27f, sc * 0.27f); g.TranslateTransform(-85, 0);
-                var blade = new PointF[] { new PointF(30, -3), new PointF(156, -14), new PointF(164, -9), new PointF(164, 9), new PointF(156, 14), new PointF(30, 3) };
+                var blade = new PointF[] { new PointF(BLADE0, -HW0), new PointF(156, -HW1), new PointF(BLADE1, -9), new PointF(BLADE1, 9), new PointF(156, HW1), new PointF(BLADE0, HW0) };
                 if (id == "laser") { br.Color = Color.FromArgb(90, B[0]);
                     using (var p = new Pen(br.Color, 14f)) g.DrawPolygon(p, blade); }
                 br.Color = B[0]; g.FillPolygon(br, blade);
@@ -233,7 +233,7 @@ namespace PortailBureau {
                 case "vert": return i == 0 ? Color.FromArgb(63, 224, 122) : Color.FromArgb(162, 89, 255);
                 case "rouge": return i == 0 ? Color.FromArgb(255, 59, 59) : Color.FromArgb(39, 225, 255);
                 case "or": return i == 0 ? Color.FromArgb(255, 204, 51) : Color.FromArgb(207, 216, 227);
-                default: return i == 0 ? Color.FromArgb(45, 145, 255) : Color.FromArgb(255, 140, 20);
+                default: return i == 0 ? BLUE : ORANGE;
             }
         }
         void DrawShop() {

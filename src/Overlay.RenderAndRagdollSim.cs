@@ -191,7 +191,7 @@ namespace PortailBureau
                 float y = (float)Math.Max(4, Math.Min(floorY - 30, o.Y - o.H / 2 - 30));
                 br.Color = Color.FromArgb(170, 0, 0, 0);
                 g.FillRectangle(br, x - 5, y - 2, ts.Width + 10, ts.Height + 4);
-                br.Color = sp > MAXV * 0.97 ? Color.FromArgb(255, 255, 120, 60) : Color.FromArgb(255, 255, GOALH, 120);
+                br.Color = sp > MAXV * 0.97 ? Color.FromArgb(255, 255, 120, 60) : Color.FromArgb(255, 255, 230, 120);
                 g.DrawString(t, fontB, br, x, y);
             }
         }
@@ -253,8 +253,8 @@ namespace PortailBureau
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (Pen p1b = new Pen(PCol(0), 3)) using (Pen p2b = new Pen(PCol(1), 3))
             {
-                g.DrawArc(p1b, mx - 15, my - 15, BLADE0, BLADE0, 110, 140);
-                g.DrawArc(p2b, mx - 15, my - 15, BLADE0, BLADE0, -70, 140);
+                g.DrawArc(p1b, mx - 15, my - 15, 30, 30, 110, 140);
+                g.DrawArc(p2b, mx - 15, my - 15, 30, 30, -70, 140);
             }
             br.Color = portals[0] != null ? PCol(0) : Color.FromArgb(90, PCol(0));
             g.FillEllipse(br, mx - 27, my - 4, 8, 8);

@@ -18,14 +18,14 @@ namespace PortailBureau
             // 1.2 s of their last teleport.
             if (r.Dead || r.Loops < 2 || time - r.LastTp > 1.2) continue;
             double v = r.Speed();
-            string s = "x" + r.Loops + "   " + ((int)(v / 10)) + " km/h" + (v > 8730 ? "   VITESSE MAX !" : "");
+            string s = "x" + r.Loops + "   " + ((int)(v / 10)) + " km/h" + (v > MAXV * 0.97 ? "   VITESSE MAX !" : "");
             SizeF m = g.MeasureString(s, fontB);
             // The label is clamped 4 px inside the screen horizontally and kept above floorY - 30.
             float x = (float)Math.Max(4, Math.Min(W - m.Width - 4, r.X[0] - m.Width / 2));
             float y = (float)Math.Max(4, Math.Min(floorY - 30, r.Y[0] - 45));
             br.Color = Color.FromArgb(170, 0, 0, 0);
             g.FillRectangle(br, x - 5, y - 2, m.Width + 10, m.Height + 4);
-            br.Color = v > 8730 ? Rgb(255, 120, 60) : Rgb(255, GOALH, 120);
+            br.Color = v > MAXV * 0.97 ? Rgb(255, 120, 60) : Rgb(255, 230, 120);
             g.DrawString(s, fontB, br, x, y);
         }
     }
@@ -77,7 +77,7 @@ namespace PortailBureau
     void Slash(int dir) { if (slashT > 0.12) return; slashT = 0.32; slashDir = dir; sfx.Play("whoosh"); }
     PointF BladePoint(float u)
     {
-        float rr = (float)(BLADE0 + 134f * u);
+        float rr = BLADE0 + 134f * u;
         return new PointF((float)(mouse.X + Math.Cos(swAng) * rr), (float)(mouse.Y + Math.Sin(swAng) * rr));
     }
     static double WrapAng(double a)
@@ -243,9 +243,9 @@ namespace PortailBureau
         for (int i = 1; i < swTrail.Count; i++)
         {
             float dx = swTrail[i].X - swTrail[i - 1].X, dy = swTrail[i].Y - swTrail[i - 1].Y;
-            // Trail segments shorter than the square root of BLADE0 are skipped, which avoids
+            // Trail segments shorter than the square root of 30 are skipped, which avoids
             // blobs from the round caps when the tip barely moves.
-            if (dx * dx + dy * dy < BLADE0) continue;
+            if (dx * dx + dy * dy < 30) continue;
             int al = 25 + (150 * i / swTrail.Count);
             using (Pen tp = new Pen(Color.FromArgb(al, 255, 255, 255), 3 + 9 * i / (float)swTrail.Count))
             { tp.StartCap = tp.EndCap = LineCap.Round; g.DrawLine(tp, swTrail[i - 1], swTrail[i]); }
@@ -256,15 +256,15 @@ namespace PortailBureau
         g.TranslateTransform(px, py); g.RotateTransform((float)(swAng * 180 / Math.PI));
         // blade
         PointF[] pts = new PointF[] {
-            new PointF(BLADE0, -3), new PointF(156, -14),
+            new PointF(BLADE0, -HW0), new PointF(156, -HW1),
             new PointF(BLADE1, -9), new PointF(BLADE1, 9),
-            new PointF(156, HW1), new PointF(BLADE0, 3) };
+            new PointF(156, HW1), new PointF(BLADE0, HW0) };
         if (prof.Sword == "laser") using (Pen sh = new Pen(Color.FromArgb(90, CB), HW1)) { sh.LineJoin = LineJoin.Round; g.DrawPolygon(sh, pts); }
         br.Color = CB; g.FillPolygon(br, pts);
         using (Pen hl = new Pen(CB_LIGHT, 1.5f))
-        { for (int d = -1; d <= 1; d += 2) g.DrawLine(hl, 33, d * 3 * 0.45f, 158, d * HW1 * 0.45f); g.DrawLine(hl, 33, 0, 160, 0); }
+        { for (int d = -1; d <= 1; d += 2) g.DrawLine(hl, 33, d * HW0 * 0.45f, 158, d * HW1 * 0.45f); g.DrawLine(hl, 33, 0, 160, 0); }
         br.Color = Color.FromArgb(70, CB_DARK);
-        g.FillPolygon(br, new PointF[] { new PointF(BLADE0, 3), new PointF(156, HW1), new PointF(156, 10), new PointF(BLADE0, 1.5f) });
+        g.FillPolygon(br, new PointF[] { new PointF(BLADE0, HW0), new PointF(156, HW1), new PointF(156, 10), new PointF(BLADE0, 1.5f) });
         using (Pen outp = new Pen(CB_DARK, 2)) { outp.LineJoin = LineJoin.Round; g.DrawPolygon(outp, pts); }
         // guard
         br.Color = CB_LIGHT; g.FillRectangle(br, 22, -15, 8, 30);
@@ -330,16 +330,16 @@ namespace PortailBureau
                         case 2: c = y % 3 == 2 ? Cc(120, 84, 46) : Cc(176 + r.Next(14), 128 + r.Next(10), 72);
                             if ((x == 1 || x == 8) && y % 3 == 1) c = Cc(90, 90, 90);
                             break;
-                        case 3: c = edge ? Color.FromArgb(GOALH, 235, 250, 255) : Color.FromArgb(70, 190, GOALH, 255);
+                        case 3: c = edge ? Color.FromArgb(230, 235, 250, 255) : Color.FromArgb(70, 190, 230, 255);
                             if (x == y + 2 || x == y + 3) c = Color.FromArgb(170, 255, 255, 255);
                             break;
                         case 4: c = Color.FromArgb(225, 165 + r.Next(25), 210 + r.Next(20), 255); if (r.Next(7) == 0) c = Color.FromArgb(240, 235, 248, 255);
-                            if (edge) c = Color.FromArgb(235, 120, 170, GOALH);
+                            if (edge) c = Color.FromArgb(235, 120, 170, 230);
                             break;
                         case 5: c = Color.FromArgb(200, 110, 220, 90);
                             if (x >= 3 && x <= 6 && y >= 3 && y <= 6) c = Color.FromArgb(220, 70, 170, 55);
-                            if (x == 2 && y == 2) c = Color.FromArgb(GOALH, 220, 255, 210);
-                            if (edge) c = Color.FromArgb(GOALH, 60, 150, 45);
+                            if (x == 2 && y == 2) c = Color.FromArgb(230, 220, 255, 210);
+                            if (edge) c = Color.FromArgb(230, 60, 150, 45);
                             break;
                         case 6: c = y <= 2 ? (x / 2 % 2 == 0 ? Cc(225, 50, 50) : Cc(245, 245, 245)) : (y >= 8 ? Cc(50, 50, 55) : (x == 2 || x == 7 ? Cc(170, 170, 180) : Color.Transparent));
                             if (y > 2 && y < 8 && (x == 2 || x == 7) && y % 2 == 0) c = Cc(110, 110, 120);
@@ -349,7 +349,7 @@ namespace PortailBureau
                             if (y == 0 || y == 9) c = Cc(150, 150, 160);
                             {
                                 int dir = t == 7 ? (9 - x) : x;
-                                if (y >= 2 && y <= 7 && (dir - Math.Abs(y - 4.5) * 1.0) > 3 && (dir - Math.Abs(y - 4.5)) < 5.2) c = Cc(250, 200, TS);
+                                if (y >= 2 && y <= 7 && (dir - Math.Abs(y - 4.5)) > 3 && (dir - Math.Abs(y - 4.5)) < 5.2) c = Cc(250, 200, 40);
                             }
                             break;
                         case 9:
@@ -392,7 +392,7 @@ namespace PortailBureau
         // that was just used.
         if (tool != 2 || !play || (!buildL && !buildR)) { lastBuildCell = -1; return; }
         EnsureGrid();
-        int gx = (int)(mouse.X / 40f), gy = (int)(mouse.Y / 40f);
+        int gx = (int)(mouse.X / TS), gy = (int)(mouse.Y / TS);
         if (gx < 0 || gy < 0 || gx >= GW || gy >= GH) return;
         // The cell key stays unique only while GW is under 1000. Repeating the same cell is
         // skipped, so a held drag places or breaks each tile only once.
@@ -424,8 +424,8 @@ namespace PortailBureau
     void ExplodeTiles(double cx, double cy, double R, bool nuke)
     {
         if (grid == null) return;
-        int gx0 = Math.Max(0, (int)((cx - R) / 40.0)), gx1 = Math.Min(GW - 1, (int)((cx + R) / 40.0));
-        int gy0 = Math.Max(0, (int)((cy - R) / 40.0)), gy1 = Math.Min(GH - 1, (int)((cy + R) / 40.0));
+        int gx0 = Math.Max(0, (int)((cx - R) / TS)), gx1 = Math.Min(GW - 1, (int)((cx + R) / TS));
+        int gy0 = Math.Max(0, (int)((cy - R) / TS)), gy1 = Math.Min(GH - 1, (int)((cy + R) / TS));
         for (int gy = gy0; gy <= gy1; gy++) for (int gx = gx0; gx <= gx1; gx++)
             {
                 int t = grid[gx, gy]; if (t == 0) continue;
@@ -464,8 +464,8 @@ namespace PortailBureau
         double hw = o.W / 2;
         // The -0.01 keeps an edge lying exactly on a tile boundary from reaching into the next row
         // or column.
-        int gy0 = (int)Math.Floor((o.Y - o.H / 2) / 40.0), gy1 = (int)Math.Floor((o.Y + o.H / 2 - 0.01) / 40.0);
-        int gx0 = (int)Math.Floor((o.X - hw) / 40.0), gx1 = (int)Math.Floor((o.X + hw - 0.01) / 40.0);
+        int gy0 = (int)Math.Floor((o.Y - o.H / 2) / TS), gy1 = (int)Math.Floor((o.Y + o.H / 2 - 0.01) / TS);
+        int gx0 = (int)Math.Floor((o.X - hw) / TS), gx1 = (int)Math.Floor((o.X + hw - 0.01) / TS);
         for (int gy = gy0; gy <= gy1; gy++) for (int gx = gx0; gx <= gx1; gx++)
             {
                 int t = TileAt(gx, gy); if (t == 0) continue;
@@ -489,8 +489,8 @@ namespace PortailBureau
     {
         if (grid == null || dy == 0) return;
         double hh = o.H / 2;
-        int gy0 = (int)Math.Floor((o.Y - hh) / 40.0), gy1 = (int)Math.Floor((o.Y + hh - 0.01) / 40.0);
-        int gx0 = (int)Math.Floor((o.X - o.W / 2) / 40.0), gx1 = (int)Math.Floor((o.X + o.W / 2 - 0.01) / 40.0);
+        int gy0 = (int)Math.Floor((o.Y - hh) / TS), gy1 = (int)Math.Floor((o.Y + hh - 0.01) / TS);
+        int gx0 = (int)Math.Floor((o.X - o.W / 2) / TS), gx1 = (int)Math.Floor((o.X + o.W / 2 - 0.01) / TS);
         for (int gy = gy0; gy <= gy1; gy++) for (int gx = gx0; gx <= gx1; gx++)
             {
                 int t = TileAt(gx, gy); if (t == 0) continue;
@@ -516,7 +516,7 @@ namespace PortailBureau
         for (int gy = 0; gy < GH; gy++) for (int gx = 0; gx < GW; gx++)
             {
                 if (grid[gx, gy] != 9) continue;
-                double x0 = gx * TS, x1 = x0 + 40, yBot = gy * TS, yTop = yBot - 240;
+                double x0 = gx * TS, x1 = x0 + TS, yBot = gy * TS, yTop = yBot - 240;
                 foreach (Obj o in objs)
                     if (o.X > x0 - 6 && o.X < x1 + 6 && o.Y < yBot && o.Y > yTop)
                     { o.VY -= 3700 * dt; if (o.VY < -750) o.VY = -750; o.Ground = false; }
@@ -533,13 +533,13 @@ namespace PortailBureau
     {
         if (grid == null) return;
         double b = PR[i];
-        int gx0 = (int)Math.Floor((r.X[i] - b) / 40.0), gx1 = (int)Math.Floor((r.X[i] + b) / 40.0);
-        int gy0 = (int)Math.Floor((r.Y[i] - b) / 40.0), gy1 = (int)Math.Floor((r.Y[i] + b) / 40.0);
+        int gx0 = (int)Math.Floor((r.X[i] - b) / TS), gx1 = (int)Math.Floor((r.X[i] + b) / TS);
+        int gy0 = (int)Math.Floor((r.Y[i] - b) / TS), gy1 = (int)Math.Floor((r.Y[i] + b) / TS);
         for (int gy = gy0; gy <= gy1; gy++)
             for (int gx = gx0; gx <= gx1; gx++)
             {
                 int t = TileAt(gx, gy); if (t == 0) continue;
-                double X = r.X[i], Y = r.Y[i], x0 = gx * TS, y0 = gy * TS, x1 = x0 + 40, y1 = y0 + 40;
+                double X = r.X[i], Y = r.Y[i], x0 = gx * TS, y0 = gy * TS, x1 = x0 + TS, y1 = y0 + TS;
                 if (X + b <= x0 || X - b >= x1 || Y + b <= y0 || Y - b >= y1) continue;
                 // O0..O3 are the penetration depths past the left, right, top and bottom faces.
                 // For example, a limb of radius 10 at X=45 against a tile spanning 40..80 gives O0
