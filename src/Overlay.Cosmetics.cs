@@ -53,9 +53,9 @@ namespace PortailBureau {
         static readonly Color BLUE_D = Color.FromArgb(10, 40, 92), ORANGE_D = Color.FromArgb(96, 44, 6);
         static readonly Color HANDLE = Color.FromArgb(96, 62, 36), TAPE = Color.FromArgb(178, 182, 190);
         // l'epee equipee : lame, bord sombre, garde claire
-        Color CB { get { return SwordCols(prof.Sword)[0]; } }
-        Color CB_DARK { get { return SwordCols(prof.Sword)[1]; } }
-        Color CB_LIGHT { get { return SwordCols(prof.Sword)[2]; } }
+        Color SWORD { get { return SwordCols(prof.Sword)[0]; } }
+        Color SWORD_DARK { get { return SwordCols(prof.Sword)[1]; } }
+        Color SWORD_LIGHT { get { return SwordCols(prof.Sword)[2]; } }
         Color[] SwordCols(string id) {
             switch (id) {
                 case "bois": return new[] { Color.FromArgb(165, 112, 62), Color.FromArgb(96, 60, 30), Color.FromArgb(205, 155, 100) };
@@ -170,7 +170,7 @@ namespace PortailBureau {
         /// Draws hat id on a head of radius 11 centred on gr's origin; the hats stay within 25
         /// units above the centre so they fit the shop cards.
         /// </summary>
-        void DrawHatG(Graphics gr, string id) {
+        void DrawHat(Graphics gr, string id) {
             var st = gr.Save();
             gr.SmoothingMode = SmoothingMode.AntiAlias;
             using (var p = new Pen(Color.FromArgb(45, 35, 35), 1.5f)) {

@@ -123,10 +123,10 @@ namespace PortailBureau
                 new PointF(8, -1.5f), new PointF(40, -6), new PointF(43, -3),
                 new PointF(43, 3), new PointF(40, 6), new PointF(8, 1.5f)
             };
-            br.Color = CB;
+            br.Color = SWORD;
             g.FillPolygon(br, blade);
-            using (Pen ed = new Pen(CB_DARK, 1.5f)) g.DrawPolygon(ed, blade);
-            br.Color = CB_LIGHT;
+            using (Pen ed = new Pen(SWORD_DARK, 1.5f)) g.DrawPolygon(ed, blade);
+            br.Color = SWORD_LIGHT;
             g.FillRectangle(br, 5, -6, 3, 12);               // the guard
             br.Color = HANDLE;
             g.FillRectangle(br, -4, -2, 9, 4);               // hilt / grip (the hand)

@@ -189,7 +189,7 @@ namespace PortailBureau {
                 br.Color = Color.FromArgb(235, 195, 155); g.FillEllipse(br, -11, -11, 22, 22);
                 using (var p = new Pen(Color.FromArgb(45, 35, 35), 2f)) g.DrawEllipse(p, -11, -11, 22, 22);
                 br.Color = Color.FromArgb(25, 22, 22); g.FillRectangle(br, -5, -4, 2.5f, 3); g.FillRectangle(br, 3, -4, 2.5f, 3);
-                DrawHatG(g, id);
+                DrawHat(g, id);
             } else if (type == "sword") {
                 var B = SwordCols(id);
                 g.RotateTransform(-45); g.ScaleTransform(sc * 0.27f, sc * 0.27f); g.TranslateTransform(-85, 0);
@@ -356,7 +356,7 @@ namespace PortailBureau {
                 g.DrawString(AchName[i], fontB, br, ax + 8, ay + 5);
                 br.Color = Color.FromArgb(159, 177, 198);
                 // Progress is clamped to the target so that finished achievements read N/N.
-                g.DrawString(AchDesc[i] + "  " + Math.Min(St(AchStat[i]), AchN[i]) + "/" + AchN[i] + "  (+" + AchReward[i] + ")", fontS, br, ax + 8, ay + 28);
+                g.DrawString(AchDesc[i] + "  " + Math.Min(StatValue(AchStat[i]), AchN[i]) + "/" + AchN[i] + "  (+" + AchReward[i] + ")", fontS, br, ax + 8, ay + 28);
             }
         }
     }

@@ -274,7 +274,7 @@ namespace PortailBureau
                     g.FillEllipse(br, (float)(r.X[j] - PR[j]), (float)(r.Y[j] - PR[j]), (float)PR[j] * 2, (float)PR[j] * 2);
 
                 // Tete : le repere suit l'axe cou -> tete, a l'echelle d'une tete de rayon 11
-                // (celle de DrawHatG et de l'apercu de la boutique).
+                // (celle de DrawHat et de l'apercu de la boutique).
                 GraphicsState st = g.Save();
                 g.TranslateTransform((float)r.X[0], (float)r.Y[0]);
                 g.RotateTransform((float)(Math.Atan2(r.Y[0] - r.Y[1], r.X[0] - r.X[1]) * 180 / Math.PI + 90));
@@ -309,7 +309,7 @@ namespace PortailBureau
                         g.DrawArc(f, -4, 0, 8, 5, 20, 140);
                     }
                 }
-                DrawHatG(g, prof.Hat);
+                DrawHat(g, prof.Hat);
                 if (r.Dizzy > 0)
                 {
                     // Etoiles qui tournent au-dessus de la tete

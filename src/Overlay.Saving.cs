@@ -11,7 +11,7 @@ namespace PortailBureau
     {
         // ---------------- SAUVEGARDE ----------------
         // Texte simple, une ligne par element : une etiquette, puis des champs separes par des
-        // espaces ; les listes sont jointes par J. Les nombres sont en culture invariante.
+        // espaces ; les listes sont jointes par JoinList. Les nombres sont en culture invariante.
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         static string Num(double v) { return v.ToString("R", Inv); }
 
@@ -29,12 +29,12 @@ namespace PortailBureau
             foreach (Ragdoll r in rags)
             {
                 if (r.Dead) continue;
-                sb.AppendLine("r " + r.M + " " + J(r.X.Select(Num)) + " " + J(r.Y.Select(Num)));
+                sb.AppendLine("r " + r.M + " " + JoinList(r.X.Select(Num)) + " " + JoinList(r.Y.Select(Num)));
             }
             if (grid != null)
             {
                 for (int y = 0; y < GH; y++)
-                    sb.AppendLine("t " + y + " " + J(Enumerable.Range(0, GW).Select(x => grid[x, y].ToString(Inv))));
+                    sb.AppendLine("t " + y + " " + JoinList(Enumerable.Range(0, GW).Select(x => grid[x, y].ToString(Inv))));
             }
             bool ok = WriteSave(savePath, sb.ToString());
             // The profile goes with it, so that coins and stats earned since its last save are
@@ -101,10 +101,10 @@ namespace PortailBureau
             sb.AppendLine("Day " + prof.Day);
             sb.AppendLine("LastDaily " + prof.LastDaily);
             foreach (KeyValuePair<string, List<string>> kv in prof.Owned)
-                sb.AppendLine("Owned " + kv.Key + " " + J(kv.Value));
-            sb.AppendLine("Stats " + J(prof.Stats.Select(kv => kv.Key + ":" + Num(kv.Value))));
-            sb.AppendLine("Ach " + J(prof.Ach));
-            sb.AppendLine("QBase " + J(prof.QBase.Select(kv => kv.Key + ":" + Num(kv.Value))));
+                sb.AppendLine("Owned " + kv.Key + " " + JoinList(kv.Value));
+            sb.AppendLine("Stats " + JoinList(prof.Stats.Select(kv => kv.Key + ":" + Num(kv.Value))));
+            sb.AppendLine("Ach " + JoinList(prof.Ach));
+            sb.AppendLine("QBase " + JoinList(prof.QBase.Select(kv => kv.Key + ":" + Num(kv.Value))));
             // The quest text comes last and runs to the end of its line, so it may hold spaces
             // and commas.
             foreach (Quest q in prof.Quests)
@@ -169,7 +169,7 @@ namespace PortailBureau
             return s.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        // "nom:valeur" joints par J
+        // "nom:valeur" joints par JoinList
         static void ReadCounts(string s, Dictionary<string, int> d)
         {
             foreach (string kv in SplitList(s))

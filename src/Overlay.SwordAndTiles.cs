@@ -229,7 +229,7 @@ namespace PortailBureau
         // shake that is already running.
         int nb = speed > 900 ? 7 : 4;
         for (int i = 0; i < nb; i++)
-            AddBit(x, y, (rnd.NextDouble() * 2 - 1) * 260, -100 - rnd.NextDouble() * 260, i % 2 == 0 ? CB : CB_DARK,
+            AddBit(x, y, (rnd.NextDouble() * 2 - 1) * 260, -100 - rnd.NextDouble() * 260, i % 2 == 0 ? SWORD : SWORD_DARK,
                 3 + rnd.Next(3), 1.0, 0.6);
         parts.Add(new Part { Type = 5, X = x, Y = y, Life = 0.18, Max = 0.18, Size = 40, C = Color.White });
         shake = Math.Max(shake, speed > 900 ? 5 : 2);
@@ -259,22 +259,22 @@ namespace PortailBureau
             new PointF(BLADE0, -HW0), new PointF(156, -HW1),
             new PointF(BLADE1, -9), new PointF(BLADE1, 9),
             new PointF(156, HW1), new PointF(BLADE0, HW0) };
-        if (prof.Sword == "laser") using (Pen sh = new Pen(Color.FromArgb(90, CB), HW1)) { sh.LineJoin = LineJoin.Round; g.DrawPolygon(sh, pts); }
-        br.Color = CB; g.FillPolygon(br, pts);
-        using (Pen hl = new Pen(CB_LIGHT, 1.5f))
+        if (prof.Sword == "laser") using (Pen sh = new Pen(Color.FromArgb(90, SWORD), HW1)) { sh.LineJoin = LineJoin.Round; g.DrawPolygon(sh, pts); }
+        br.Color = SWORD; g.FillPolygon(br, pts);
+        using (Pen hl = new Pen(SWORD_LIGHT, 1.5f))
         { for (int d = -1; d <= 1; d += 2) g.DrawLine(hl, 33, d * HW0 * 0.45f, 158, d * HW1 * 0.45f); g.DrawLine(hl, 33, 0, 160, 0); }
-        br.Color = Color.FromArgb(70, CB_DARK);
+        br.Color = Color.FromArgb(70, SWORD_DARK);
         g.FillPolygon(br, new PointF[] { new PointF(BLADE0, HW0), new PointF(156, HW1), new PointF(156, 10), new PointF(BLADE0, 1.5f) });
-        using (Pen outp = new Pen(CB_DARK, 2)) { outp.LineJoin = LineJoin.Round; g.DrawPolygon(outp, pts); }
+        using (Pen outp = new Pen(SWORD_DARK, 2)) { outp.LineJoin = LineJoin.Round; g.DrawPolygon(outp, pts); }
         // guard
-        br.Color = CB_LIGHT; g.FillRectangle(br, 22, -15, 8, 30);
-        using (Pen gp = new Pen(CB_DARK, 2)) g.DrawRectangle(gp, 22, -15, 8, 30);
+        br.Color = SWORD_LIGHT; g.FillRectangle(br, 22, -15, 8, 30);
+        using (Pen gp = new Pen(SWORD_DARK, 2)) g.DrawRectangle(gp, 22, -15, 8, 30);
         // handle + tape
         br.Color = HANDLE; g.FillRectangle(br, -12, -4.5f, 34, 9);
         br.Color = TAPE;
         for (int i = 0; i < 3; i++) g.FillRectangle(br, -8 + i * 10, -5, 4, 10);
         using (Pen hp = new Pen(Color.FromArgb(70, 48, 28), 1.5f)) g.DrawRectangle(hp, -12, -4.5f, 34, 9);
-        br.Color = CB_DARK; g.FillEllipse(br, -17, -5.5f, 9, 11); // pommel
+        br.Color = SWORD_DARK; g.FillEllipse(br, -17, -5.5f, 9, 11); // pommel
         g.Restore(s0);
         // player's hand holding the rest (plain skin, circle)
         br.Color = Color.FromArgb(235, 195, 155); g.FillEllipse(br, px - 6, py - 6, 12, 12);

@@ -283,7 +283,7 @@ namespace PortailBureau
             }
         }
 
-        public string SelfTestMore()
+        public string SelfTest()
         {
             StringBuilder sb = new StringBuilder();
             // Saving goes to temp files so the test does not overwrite the real save or profile.
@@ -682,7 +682,7 @@ namespace PortailBureau
             return d.Year + "-" + d.Month + "-" + d.Day;
         }
 
-        int St(string n)
+        int StatValue(string n)
         {
             int v;
             return prof.Stats.TryGetValue(n, out v) ? v : 0;
@@ -695,7 +695,7 @@ namespace PortailBureau
 
         void Stat(string n, int v)
         {
-            prof.Stats[n] = St(n) + v;
+            prof.Stats[n] = StatValue(n) + v;
             CheckAch();
         }
 
@@ -818,7 +818,7 @@ namespace PortailBureau
             for (int i = 0; i < AchId.Length; i++)
             {
                 // Each achievement pays once; its id stays in the profile afterwards.
-                if (!prof.Ach.Contains(AchId[i]) && St(AchStat[i]) >= AchN[i])
+                if (!prof.Ach.Contains(AchId[i]) && StatValue(AchStat[i]) >= AchN[i])
                 {
                     prof.Ach.Add(AchId[i]);
                     prof.Coins += AchReward[i];
@@ -867,7 +867,7 @@ namespace PortailBureau
                 prof.Quests.Add(q);
                 // Progress counts from the stat value at draw time, so earlier activity does not
                 // count.
-                prof.QBase[q.S] = St(q.S);
+                prof.QBase[q.S] = StatValue(q.S);
             }
             SaveProf();
         }
@@ -878,7 +878,7 @@ namespace PortailBureau
             prof.QBase.TryGetValue(q.S, out start);
             // Progress is clamped to 0..N, so a stat that went below its base never shows
             // negative.
-            return Math.Max(0, Math.Min(q.N, St(q.S) - start));
+            return Math.Max(0, Math.Min(q.N, StatValue(q.S) - start));
         }
 
         bool DailyReady()
@@ -924,7 +924,7 @@ namespace PortailBureau
             SaveProf();
         }
 
-        static string J(IEnumerable<string> l)
+        static string JoinList(IEnumerable<string> l)
         {
             return string.Join(",", l);
         }

@@ -12,7 +12,7 @@ namespace PortailBureau
             Application.SetCompatibleTextRenderingDefault(false);
             if (Array.IndexOf(args, "--selftest") >= 0)
             {
-                using (Overlay o = new Overlay(false)) Console.Write(o.SelfTestMore());
+                using (Overlay o = new Overlay(false)) Console.Write(o.SelfTest());
                 return;
             }
             if (Array.IndexOf(args, "--demo") >= 0) { Application.Run(new Overlay(true)); return; }

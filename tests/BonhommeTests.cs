@@ -283,7 +283,7 @@ namespace PortailBureau.Tests
                 r.Dizzy = 0; r.Surprise = 1;
                 o.Draw();
                 Assert.True(Count(c, head, white) > none, "yeux ronds");
-                // le chapeau vient de DrawHatG (section E)
+                // le chapeau vient de DrawHat
                 r.Surprise = 0;
                 o.Draw();
                 var bare = new List<int>();

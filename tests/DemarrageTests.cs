@@ -51,7 +51,7 @@ namespace PortailBureau.Tests
         public void LAutoTestMesureCeQuIlAnnonce()
         {
             string r;
-            using (var o = new TestOverlay(show: false)) r = o.SelfTestMore();
+            using (var o = new TestOverlay(show: false)) r = o.SelfTest();
             Assert.True(Num(r, @"hauteur du rebond=(-?\d+)") > 0);
             Assert.Contains("verre=0 bois=0 pierre=1", r);
             Match s = Regex.Match(r, @"blocs (\d+)->(\d+)  objets (\d+)->(\d+)  bonhommes (\d+)->(\d+)");

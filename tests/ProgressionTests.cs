@@ -131,7 +131,7 @@ namespace PortailBureau.Tests
             {
                 Prof(o).Owned["portal"].Add("vert");
                 Prof(o).Owned["sword"].Add("laser");
-                Color blade = o.Get<Color>("CB");
+                Color blade = o.Get<Color>("SWORD");
                 o.Key(Keys.U);
                 At(o, Tab(o, 4));
                 At(o, Card(o, 2));          // rouge : pas possede
@@ -143,8 +143,8 @@ namespace PortailBureau.Tests
                 At(o, Tab(o, 3));
                 At(o, Card(o, 5));          // laser
                 Assert.Equal("laser", Prof(o).Sword);
-                Assert.NotEqual(blade, o.Get<Color>("CB"));
-                Assert.Equal(((Color[])o.Call("SwordCols", "laser"))[1], o.Get<Color>("CB_DARK"));
+                Assert.NotEqual(blade, o.Get<Color>("SWORD"));
+                Assert.Equal(((Color[])o.Call("SwordCols", "laser"))[1], o.Get<Color>("SWORD_DARK"));
             }
         }
 

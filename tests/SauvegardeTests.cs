@@ -10,7 +10,7 @@ using Xunit;
 namespace PortailBureau.Tests
 {
     /// <summary>
-    /// Section F: the world (sauvegarde.txt) and the profile (profil.txt) written and read back.
+    /// The world (sauvegarde.txt) and the profile (profil.txt) written and read back.
     /// A second overlay on the same folder reads both in its OnShown, as the program does at start.
     /// </summary>
     public class SauvegardeTests
@@ -161,7 +161,7 @@ namespace PortailBureau.Tests
                 CtrlS(o);
                 string path = Path.Combine(o.Dir, "profil.txt");
                 string before = File.ReadAllText(path);
-                o.SelfTestMore();
+                o.SelfTest();
                 Assert.Equal(before, File.ReadAllText(path));
             }
         }
