@@ -179,7 +179,7 @@ namespace PortailBureau
                 for (int i = 0; i < 2; i++) for (int j = 0; j < 3; j++)
                     using (SolidBrush b = new SolidBrush(new Color[]{Color.FromArgb(255,210,90),Color.FromArgb(120,200,255),Color.FromArgb(125,255,160)}[(i+j)%3]))
                         g.FillRectangle(b, X0+W*(0.08f+i*0.14f), Y0+H*(0.1f+j*0.28f), W*0.09f, H*0.18f);
-                using (SolidBrush sea = new SolidBrush(Color.FromArgb(20,24,32))) g.FillRectangle(sea, X0, Y0+H*0.86f, W, H*0.14f);
+                using (SolidBrush taskbar = new SolidBrush(Color.FromArgb(20,24,32))) g.FillRectangle(taskbar, X0, Y0+H*0.86f, W, H*0.14f);
                 using (Pen p1 = new Pen(Color.FromArgb(45,145,255),Px(4))) g.DrawEllipse(p1, X0+W*0.55f, Y0+H*0.25f, W*0.06f, H*0.4f);
                 using (Pen p2 = new Pen(Color.FromArgb(255,140,20),Px(4))) g.DrawEllipse(p2, X0+W*0.8f, Y0+H*0.25f, W*0.06f, H*0.4f);
                 return;
@@ -230,7 +230,7 @@ namespace PortailBureau
             if (k == "chateau") {
                 using (SolidBrush gr = new SolidBrush(Color.FromArgb(95,159,53))) g.FillRectangle(gr, X0, Y0+H*0.82f, W, H*0.18f);
                 using (SolidBrush st = new SolidBrush(Color.FromArgb(150,146,138))) { g.FillRectangle(st, X0+W*0.12f,Y0+H*0.45f,W*0.76f,H*0.37f); g.FillRectangle(st, X0+W*0.1f,Y0+H*0.3f,W*0.14f,H*0.52f); g.FillRectangle(st, X0+W*0.76f,Y0+H*0.3f,W*0.14f,H*0.52f); g.FillRectangle(st, X0+W*0.42f,Y0+H*0.22f,W*0.16f,H*0.6f); }
-                using (SolidBrush re = new SolidBrush(Color.FromArgb(176,60,44))) foreach (float hx in new float[]{0.1f,0.76f,0.42f}){ float wtow=hx==0.42f?0.16f:0.14f; float topY=hx==0.42f?0.22f:0.3f; g.FillPolygon(re, new PointF[]{P(hx-0.02f,topY),P(hx+wtow/2,topY-0.18f),P(hx+wtow+0.02f,topY)}); }
+                using (SolidBrush roof = new SolidBrush(Color.FromArgb(176,60,44))) foreach (float hx in new float[]{0.1f,0.76f,0.42f}){ float wtow=hx==0.42f?0.16f:0.14f; float topY=hx==0.42f?0.22f:0.3f; g.FillPolygon(roof, new PointF[]{P(hx-0.02f,topY),P(hx+wtow/2,topY-0.18f),P(hx+wtow+0.02f,topY)}); }
                 using (SolidBrush door = new SolidBrush(Color.FromArgb(60,40,28))) g.FillRectangle(door, X0+W*0.46f,Y0+H*0.66f,W*0.08f,H*0.16f);
                 using (SolidBrush mt = new SolidBrush(Color.FromArgb(60,140,230))) { g.FillRectangle(mt, X0,Y0+H*0.82f,W*0.08f,H*0.1f); g.FillRectangle(mt, X0+W*0.92f,Y0+H*0.82f,W*0.08f,H*0.1f); }
                 return;
@@ -278,7 +278,7 @@ namespace PortailBureau
                 using (SolidBrush ground = new SolidBrush(Color.FromArgb(130,130,138))) g.FillPolygon(ground, pts);
                 // Only the 25 ridge points are copied, so the coloured top edge is drawn along the
                 // surface and not down the sides.
-                using (Pen glass = new Pen(top, Px(5))) { PointF[] lines = new PointF[ys.Length]; Array.Copy(pts, lines, ys.Length); g.DrawLines(glass, lines); }
+                using (Pen edge = new Pen(top, Px(5))) { PointF[] lines = new PointF[ys.Length]; Array.Copy(pts, lines, ys.Length); g.DrawLines(edge, lines); }
                 // Snow caps go only where the ridge rises above 0.28, which in practice means the
                 // tops of the mountain peaks.
                 if (k == "montagnes") using (SolidBrush snow = new SolidBrush(Color.FromArgb(235,248,255))) for (int i = 0; i < ys.Length; i++) if (ys[i] < 0.28f) g.FillEllipse(snow, pts[i].X-Px(6), pts[i].Y-Px(4), Px(12), Px(8));

@@ -27,7 +27,7 @@ namespace PortailBureau
 
         static System.Drawing.Color Light(System.Drawing.Color c)
         {
-            return System.Drawing.Color.FromArgb((int)c.A, (c.R + 255) / 2, (c.G + 255) / 2, (c.B + 255) / 2);
+            return System.Drawing.Color.FromArgb(c.A, (c.R + 255) / 2, (c.G + 255) / 2, (c.B + 255) / 2);
         }
 
         void Render()
@@ -469,7 +469,7 @@ namespace PortailBureau
                     Part pt = new Part();
                     pt.Type = 0; pt.X = r.X[2] + (rnd.NextDouble() * 2 - 1) * 15; pt.Y = r.Y[2] + (rnd.NextDouble() * 2 - 1) * 25;
                     pt.Life = pt.Max = 0.25; pt.Size = 8 + rnd.Next(6);
-                    pt.C = Color.FromArgb(170, (int)m.Torso.R, (int)m.Torso.G, (int)m.Torso.B);
+                    pt.C = Color.FromArgb(170, m.Torso.R, m.Torso.G, m.Torso.B);
                     parts.Add(pt);
                 }
                 int tip = rnd.Next(11);
@@ -537,33 +537,33 @@ namespace PortailBureau
                 double nx = (r.X[i] - r.PX[i]) / h, ny = (r.Y[i] - r.PY[i]) / h;
                 if (r.CX[i] != 0 || r.CY[i] != 0)
                 {
-                    int mat = r.CT[i];
+                    int tile = r.CT[i];
                     // CX/CY is the contact normal and (-nny, nnx) is its tangent. The new velocity
                     // is split into those two parts so bounce and friction apply separately.
                     double nnx = r.CX[i], nny = r.CY[i], tnx = -nny, tny = nnx;
                     double vn = r.VX[i] * nnx + r.VY[i] * nny;
                     double nvn = nx * nnx + ny * nny, nvt = nx * tnx + ny * tny;
-                    // Material 4 gives no friction. Otherwise each contact keeps 1 - Friction*0.25
+                    // Tile 4 gives no friction. Otherwise each contact keeps 1 - Friction*0.25
                     // of the tangential speed, e.g. friction 1 keeps 75%, and the result never
                     // drops below 0.
-                    nvt *= Math.Max(0, 1 - (mat == 4 ? 0 : m.Friction) * 0.25);
-                    // Material 3 breaks only under a hard hit (inward speed over 1800). The tile
+                    nvt *= Math.Max(0, 1 - (tile == 4 ? 0 : m.Friction) * 0.25);
+                    // Tile 3 breaks only under a hard hit (inward speed over 1800). The tile
                     // is looked up 10 px back along the normal, inside the surface that was hit.
-                    if (mat == 3 && vn < -1800) BreakTile((int)(r.X[i] - nnx * 10) / TS, (int)(r.Y[i] - nny * 10) / TS, false);
+                    if (tile == 3 && vn < -1800) BreakTile((int)(r.X[i] - nnx * 10) / TS, (int)(r.Y[i] - nny * 10) / TS, false);
                     // Below 250 inward speed there is no bounce, so the body rests instead of
-                    // jittering. Material 5 forces a bounce factor of 0.9 whatever the ragdoll is
+                    // jittering. Tile 5 forces a bounce factor of 0.9 whatever the ragdoll is
                     // made of.
                     if (vn < -250)
                     {
-                        nvn = -vn * (mat == 5 ? 0.9 : m.Bounce);
+                        nvn = -vn * (tile == 5 ? 0.9 : m.Bounce);
                         RagImpact(r, i, -vn);
                         if (r.Dead) return;
                     }
                     nx = nnx * nvn + tnx * nvt; ny = nny * nvn + tny * nvt;
-                    // Materials 7 and 8 are conveyors on top faces only (nny < 0). They ease
+                    // Tiles 7 and 8 are conveyors on top faces only (nny < 0). They ease
                     // horizontal speed 25% of the way toward +320 or -320 per substep.
-                    if (nny < 0 && (mat == 7 || mat == 8)) nx += ((mat == 7 ? 320 : -320) - nx) * 0.25;
-                    if (nny < 0 && mat == 6) boing = true;
+                    if (nny < 0 && (tile == 7 || tile == 8)) nx += ((tile == 7 ? 320 : -320) - nx) * 0.25;
+                    if (nny < 0 && tile == 6) boing = true;
                 }
                 double sp = Math.Sqrt(nx * nx + ny * ny);
                 // Speed is clamped to MAXV while keeping its direction.

@@ -100,7 +100,7 @@ namespace PortailBureau
             // caught is counted with a square of half-side R before any push, while the push below
             // uses a circle. Objects in the corners count toward the reward but are not thrown.
             foreach (Obj o in objs) if (!o.Dead && o != src && Math.Abs(o.X - cx) < R && Math.Abs(o.Y - cy) < R) caught++;
-            foreach (Ragdoll g in rags) if (Math.Abs(g.X[2] - cx) < R && Math.Abs(g.Y[2] - cy) < R) caught++;
+            foreach (Ragdoll r in rags) if (Math.Abs(r.X[2] - cx) < R && Math.Abs(r.Y[2] - cy) < R) caught++;
             if (src != null && IsBoom(src)) Stat("tnt");
             BoomReward(cx, cy, caught);
             sfx.Play("boom");
@@ -223,7 +223,7 @@ namespace PortailBureau
         {
             if (!IsHandleCreated)
             {
-                // Les solides sont siamois, que les icônes soient relevées ou pas.
+                // Les barres des buts du duel sont des solides, que les icônes soient relevées ou pas.
                 solids = new List<Rectangle>();
                 AddDuoSolids(solids);
                 return;
@@ -240,7 +240,7 @@ namespace PortailBureau
             }
             floorY = Screen.PrimaryScreen.WorkingArea.Bottom - scr.Top;
             // Les icônes sont ce qu'on voit sur le bureau : on n'y entre pas comme
-            // dans le vide. Les pavés siamois, c'est du solide au sens vrai.
+            // dans le vide. Les barres des buts du duel, c'est du solide au sens vrai.
             AddDuoSolids(solids);
         }
 
@@ -581,7 +581,7 @@ namespace PortailBureau
             // new portal starts passing objects about 83 ms after it appears.
             for (int i = 0; i < 2; i++)
             {
-                Portal p = portals[i], o2 = portals[1 - i];
+                Portal p = portals[i], exit = portals[1 - i];
                 double nx = p.NX, ny = p.NY, tx = -ny, ty = nx;
                 double rx = o.X - p.X, ry = o.Y - p.Y;
                 double along = rx * nx + ry * ny, across = rx * tx + ry * ty;
@@ -603,17 +603,17 @@ namespace PortailBureau
                 // leaves at 150.
                 double speed = Math.Max(-into * 1.05, 150);
                 double slip = o.VX * tx + o.VY * ty;
-                double ex = o2.NX, ey = o2.NY, etx = -ey, ety = ex;
+                double ex = exit.NX, ey = exit.NY, etx = -ey, ety = ex;
                 double ehw = (ex != 0 ? o.W : o.H) / 2, ehh = (ex != 0 ? o.H : o.W) / 2;
-                double maxA = Math.Max(0, o2.Half - ehh);
+                double maxA = Math.Max(0, exit.Half - ehh);
                 // The offset across the mouth is mirrored and then clamped so the whole object
                 // stays within the exit portal's width. If the object is wider than the exit, maxA
                 // is 0 and it comes out centered.
                 double arr = Math.Max(-maxA, Math.Min(maxA, -across));
                 // The object is placed its own half depth plus 3 px in front of the exit. Without
                 // this gap it would overlap the exit surface and be pushed back or caught again.
-                o.X = o2.X + ex * (ehw + 3) + etx * arr;
-                o.Y = o2.Y + ey * (ehw + 3) + ety * arr;
+                o.X = exit.X + ex * (ehw + 3) + etx * arr;
+                o.Y = exit.Y + ey * (ehw + 3) + ety * arr;
                 o.VX = ex * speed - etx * slip;
                 o.VY = ey * speed - ety * slip;
                 // A teleported object is released from the mouse, otherwise the drag would pull it
@@ -624,7 +624,7 @@ namespace PortailBureau
                 // This pays 1 every fifth loop, and only up to loop 60, so one chain earns at most
                 // 12.
                 if (o.Loops % 5 == 0 && o.Loops <= 60) Earn(1, o.X, o.Y);
-                PortalBurst(p, i); PortalBurst(o2, 1 - i);
+                PortalBurst(p, i); PortalBurst(exit, 1 - i);
                 if (whooshT <= 0) { sfx.Play("whoosh"); whooshT = .12; }
                 // Returning true makes Step skip the rest of this substep's movement and collision
                 // for the object.

@@ -184,15 +184,15 @@ namespace PortailBureau
             CardboardHit(o.X, o.Y, sp); Stat("sword");
             if (sp > 600) Earn(1, o.X, o.Y - o.H);
         }
-        foreach (Ragdoll g_ in rags)
+        foreach (Ragdoll r in rags)
         {
-            if (g_.Dead || g_.ImpactT > 0 || g_ == grabRag) continue;
+            if (r.Dead || r.ImpactT > 0 || r == grabRag) continue;
             int hitI = -1; double tt = 0;
             // Only the first body point found on the blade counts as the hit. That point gets full
             // impulse and the rest get 45%.
             for (int i = 0; i < 11; i++)
             {
-                double t = BladeHit(g_.X[i], g_.Y[i], PR[i], a, b);
+                double t = BladeHit(r.X[i], r.Y[i], PR[i], a, b);
                 if (t >= 0) { hitI = i; tt = t; break; }
             }
             if (hitI < 0) continue;
@@ -200,25 +200,25 @@ namespace PortailBureau
             double vx = (now[idx].X - lastBlade[idx].X) / dt, vy = (now[idx].Y - lastBlade[idx].Y) / dt;
             double sp = Math.Sqrt(vx * vx + vy * vy);
             if (sp < 220) continue;
-            Mat m = Mats[g_.M];
+            Mat m = Mats[r.M];
             // A spinning slash always breaks a material with Fx 1. Any material is broken once the
             // blade speed exceeds 110% of its BreakAt, and BreakAt 0 means it never breaks this
             // way.
-            if (spin && m.Fx == 1) { BreakRag(g_); CardboardHit(g_.X[hitI], g_.Y[hitI], sp); continue; }
-            if (m.BreakAt > 0 && sp > m.BreakAt * 1.1) { BreakRag(g_); continue; }
+            if (spin && m.Fx == 1) { BreakRag(r); CardboardHit(r.X[hitI], r.Y[hitI], sp); continue; }
+            if (m.BreakAt > 0 && sp > m.BreakAt * 1.1) { BreakRag(r); continue; }
             // The impulse is divided by Mass, so heavier materials are pushed less. Mass must be
             // nonzero.
             double k = (spin ? 1.0 : 0.7) / m.Mass;
             for (int i = 0; i < 11; i++)
             {
                 double w = i == hitI ? 1.0 : 0.45;
-                g_.VX[i] += vx * k * w; g_.VY[i] += (vy * k - 200 / m.Mass) * w;
+                r.VX[i] += vx * k * w; r.VY[i] += (vy * k - 200 / m.Mass) * w;
             }
-            g_.ImpactT = 0.18; g_.Calm = 0;
-            if (sp > 800) g_.Dizzy = 1.5; else g_.Surprise = 1.0;
+            r.ImpactT = 0.18; r.Calm = 0;
+            if (sp > 800) r.Dizzy = 1.5; else r.Surprise = 1.0;
             if (m.Fx == 5) PlayImpact("clang"); if (m.Fx == 7) PlayImpact("boing");
-            CardboardHit(g_.X[hitI], g_.Y[hitI], sp); Stat("sword");
-            if (sp > 600) Earn(1, g_.X[0], g_.Y[0] - 20);
+            CardboardHit(r.X[hitI], r.Y[hitI], sp); Stat("sword");
+            if (sp > 600) Earn(1, r.X[0], r.Y[0] - 20);
         }
     }
 

@@ -194,12 +194,12 @@ namespace PortailBureau
                 if (d < -4 || d >= bd || a.Y < r.Top || a.Y > r.Bottom) continue;
                 bd = d; np.X = fx; y = (r.Top + r.Bottom) / 2.0; edge = false;
             }
-            var o = portals[1 - p];
-            if (edge && o != null && o.NX == np.NX && Math.Abs(o.X - np.X) < 2 && Math.Abs(o.Y - y) < np.Half * 2 + 4)
+            var other = portals[1 - p];
+            if (edge && other != null && other.NX == np.NX && Math.Abs(other.X - np.X) < 2 && Math.Abs(other.Y - y) < np.Half * 2 + 4)
             {
-                int dir = y >= o.Y ? 1 : -1;
-                y = o.Y + dir * (np.Half * 2 + 6);
-                if (y < lo || y > hi) y = o.Y - dir * (np.Half * 2 + 6);
+                int dir = y >= other.Y ? 1 : -1;
+                y = other.Y + dir * (np.Half * 2 + 6);
+                if (y < lo || y > hi) y = other.Y - dir * (np.Half * 2 + 6);
             }
             np.Y = y;
             FinishPortal(p, np, new PointF((float)(a.X + f * 12), (float)(a.Y - 4)));
@@ -271,18 +271,18 @@ namespace PortailBureau
             // Under the crossbar with the ball's edge past the post line. The left goal (blue) is
             // J1's: a ball in it scores for J2.
             if (ball.Y < floorY - GOALH) return;
-            int sc = ball.X - ball.W / 2 < GOALW ? 1 : ball.X + ball.W / 2 > W - GOALW ? 0 : -1;
-            if (sc < 0) return;
-            goals[sc]++;
+            int scorer = ball.X - ball.W / 2 < GOALW ? 1 : ball.X + ball.W / 2 > W - GOALW ? 0 : -1;
+            if (scorer < 0) return;
+            goals[scorer]++;
             sfx.Play("goal");
             Confetti(ball.X, ball.Y, 40);
-            duoMsg = "BUT !!!   J" + (sc + 1) + "   " + goals[0] + " - " + goals[1];
+            duoMsg = "BUT !!!   J" + (scorer + 1) + "   " + goals[0] + " - " + goals[1];
             duoMsgT = 2;
             goalResetT = 1.5;
-            if (goals[sc] >= DUEL_GOALS)
+            if (goals[scorer] >= DUEL_GOALS)
             {
-                duelWins[sc]++;
-                duoMsg = "J" + (sc + 1) + " GAGNE LE MATCH !   " + goals[0] + " - " + goals[1];
+                duelWins[scorer]++;
+                duoMsg = "J" + (scorer + 1) + " GAGNE LE MATCH !   " + goals[0] + " - " + goals[1];
                 duoMsgT = 3;
                 matchOverT = 3.5;
             }
