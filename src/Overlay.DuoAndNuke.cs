@@ -460,14 +460,14 @@ namespace PortailBureau
                 g.FillPolygon(br, new PointF[] { new PointF(bx, y + h - 14), new PointF(bx + w / 12, y + h - 14),
                     new PointF(bx + w / 6, y + h - 6), new PointF(bx + w / 12, y + h - 6) });
             }
-            float R = w * 0.3f; float ex = cx, ey = cy;            // trefle de radiation
+            float R = w * 0.3f;            // trefle de radiation
             br.Color = System.Drawing.Color.FromArgb(30, 30, 30);
             for (int i = 0; i < 3; i++)
-                g.FillPie(br, ex - R, ey - R, R * 2, R * 2, -120 + i * 120, 60);
+                g.FillPie(br, cx - R, cy - R, R * 2, R * 2, -120 + i * 120, 60);
             br.Color = flash ? System.Drawing.Color.White : System.Drawing.Color.FromArgb(240, 200, 30);
-            g.FillEllipse(br, ex - R * 0.35f, ey - R * 0.35f, R * 0.7f, R * 0.7f);
+            g.FillEllipse(br, cx - R * 0.35f, cy - R * 0.35f, R * 0.7f, R * 0.7f);
             br.Color = System.Drawing.Color.FromArgb(30, 30, 30);
-            g.FillEllipse(br, ex - R * 0.22f, ey - R * 0.22f, R * 0.44f, R * 0.44f);
+            g.FillEllipse(br, cx - R * 0.22f, cy - R * 0.22f, R * 0.44f, R * 0.44f);
             using (Pen no = new Pen(System.Drawing.Color.FromArgb(120, 90, 10), 2f))
                 g.DrawRectangle(no, x, y + 4, w, h - 8);
             if (o.Lit)

@@ -253,7 +253,7 @@ namespace PortailBureau {
             // Example: an 860 px panel gives (820+12)/164, which is 5 columns.
             int cols = Math.Max(1, (int)((P.Width - 40 + gap) / (cw + gap)));
             int nAll = 0;
-            Action<string, string, string, string, Color, bool, string, bool, Action> card = (type, id, name, tag, tcol, achat, btnLabel, enabled, act) => {
+            Action<string, string, string, string, Color, bool, string, bool, Action> card = (type, id, name, tag, tcol, owned, btnLabel, enabled, act) => {
                 // Cards are laid out in call order, so nAll doubles as the grid index.
                 int i = nAll++;
                 float x = x0 + (i % cols) * (cw + gap), y = y0 + (i / cols) * chh;
@@ -286,8 +286,7 @@ namespace PortailBureau {
                         !owned && prof.Coins >= UnlockPrice[un], () => BuyUnlock(un));
                 }
             } else {
-                foreach (var c in CosmOf(shopTab)) {
-                    var cc = c;
+                foreach (var cc in CosmOf(shopTab)) {
                     bool ow = Owns(cc.Type, cc.Id);
                     // Any type that is not a hat or sword is compared against the portal set.
                     string sel = cc.Type == "hat" ? prof.Hat : cc.Type == "sword" ? prof.Sword : prof.PortalSet;
@@ -308,10 +307,9 @@ namespace PortailBureau {
             // cadeau quotidien
             Card(new RectangleF(x, y, w, 64), DailyReady());
             br.Color = Color.FromArgb(238, 243, 248); g.DrawString("Cadeau du jour", fontMid, br, x + 14, y + 8);
-            string first = prof.LastDaily;
             // The streak continues only if the last claim was yesterday, otherwise it restarts at
             // 1. The reward is 50 coins per day, capped at day 7, which is 350.
-            int stk = first == DayKey(DateTime.Now.AddDays(-1)) ? prof.Streak + 1 : 1;
+            int stk = prof.LastDaily == DayKey(DateTime.Now.AddDays(-1)) ? prof.Streak + 1 : 1;
             br.Color = Color.FromArgb(159, 177, 198);
             g.DrawString(DailyReady() ? "Serie : jour " + stk + "  ->  " + (50 * Math.Min(7, stk)) + " pieces. Reviens chaque jour (jusqu'a 350)."
                 : "Deja pris aujourd'hui. Reviens demain !  (serie : " + prof.Streak + " jours)", fontS, br, x + 14, y + 36);

@@ -199,7 +199,7 @@ namespace PortailBureau
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Quitter", null, (s, e) => Close());
             tray.ContextMenuStrip = menu;
-            tray.DoubleClick += new EventHandler((s, e) => SetPlay(!play));
+            tray.DoubleClick += (s, e) => SetPlay(!play);
             tray.Visible = true;
         }
 
@@ -257,7 +257,7 @@ namespace PortailBureau
             // 15 ms gives roughly 66 frames per second; realDt starts at 1/64 s (0.015625), close
             // to one tick.
             timer.Interval = 15;
-            timer.Tick += new EventHandler((s, ev) => Frame());
+            timer.Tick += (s, ev) => Frame();
             timer.Start();
         }
 
@@ -358,7 +358,7 @@ namespace PortailBureau
         {
             // Players and the ball belong to the two-player mode and survive a clear, so an
             // ongoing match keeps its pieces.
-            objs.RemoveAll(delegate (Obj o) { return o.K != Kind.Player && o.K != Kind.Ball; });
+            objs.RemoveAll(o => o.K != Kind.Player && o.K != Kind.Ball);
             parts.Clear();
             rags.Clear();
             portals[0] = portals[1] = null;

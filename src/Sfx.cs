@@ -94,10 +94,9 @@ namespace PortailBureau
                 bw.Write(count * 2);
                 foreach (float f in s)
                 {
-                    float v = f;
                     // Samples are clamped to [-1, 1] before scaling, so a value above full scale
                     // cannot wrap around when cast to short.
-                    float c = Math.Max(-1f, Math.Min(1f, v));
+                    float c = Math.Max(-1f, Math.Min(1f, f));
                     // The scale is 32000 rather than 32767, so a clamped peak of 1.0 writes 32000
                     // and leaves a little headroom below the 16-bit limit.
                     bw.Write((short)(c * 32000f));
@@ -109,7 +108,7 @@ namespace PortailBureau
             // The starting peak of 0.0001 keeps an all-silent buffer from dividing by zero. Such a
             // buffer stays near silent instead of turning into NaN.
             float m = 0.0001f;
-            foreach (float f in s) { double v = f; m = (float)Math.Max(m, Math.Abs(v)); }
+            foreach (float f in s) m = Math.Max(m, Math.Abs(f));
             // This scales the buffer in place so that its largest magnitude equals peak. The same
             // array is returned, not a copy.
             for (int i = 0; i < s.Length; i++) s[i] = s[i] / m * peak;
@@ -352,18 +351,18 @@ namespace PortailBureau
 
         static float[] Goal()
         {
-            double[] n = { 523, 659, 784, 1047 };
+            double[] notes = { 523, 659, 784, 1047 };
             double nd = 0.11;
             // The buffer holds four notes of 0.11 s each plus a 0.35 s tail, which is about 0.79 s
             // in total.
-            int total = (int)(SR * (nd * n.Length + 0.35));
+            int total = (int)(SR * (nd * notes.Length + 0.35));
             float[] s = new float[total];
             for (int i = 0; i < total; i++)
             {
                 double t = i / (double)SR;
                 // k is the index of the latest note started, capped at the last note so the tail
                 // keeps ringing. Every earlier note keeps sounding in the inner loop.
-                int k = Math.Min(n.Length - 1, (int)(t / nd));
+                int k = Math.Min(notes.Length - 1, (int)(t / nd));
                 double lt = t - k * nd;
                 double v = 0;
                 for (int j = 0; j <= k; j++)
@@ -371,7 +370,7 @@ namespace PortailBureau
                     double dt = t - j * nd;
                     // The last note decays more slowly, at rate 3 instead of 9, so the final pitch
                     // holds.
-                    v += Math.Sin(2 * Math.PI * n[j] * dt) * Math.Exp(-dt * (j == n.Length - 1 ? 3 : 9));
+                    v += Math.Sin(2 * Math.PI * notes[j] * dt) * Math.Exp(-dt * (j == notes.Length - 1 ? 3 : 9));
                 }
                 // The 3 ms attack ramp applies only to the first note. When k > 0 the factor is
                 // already at least 1, so later notes start without the ramp.

@@ -22,7 +22,7 @@ namespace PortailBureau
             return Color.FromArgb(c.A, Cl(c.R * f), Cl(c.G * f), Cl(c.B * f));
         }
 
-        static Bitmap NewBmp(int w, int h) { Bitmap b = new Bitmap(w, h, PixelFormat.Format32bppArgb); return b; }
+        static Bitmap NewBmp(int w, int h) { return new Bitmap(w, h, PixelFormat.Format32bppArgb); }
         static void Fill(Bitmap b, int x, int y, int w, int h, Color c)
         {
             for (int j = y; j < y + h; j++)
@@ -121,7 +121,7 @@ namespace PortailBureau
                     double jit = r.NextDouble();
                     // asym grows toward the bottom-right, so those pixels are darker, which gives
                     // a lit-from-top-left look.
-                    double asym = dx * 1 + dy * 1;
+                    double asym = dx + dy;
                     if (d >= rad - jit * (1.5 + prog * 4)) continue;
                     // Holes only appear once prog passes 0.35 (frame 3 onward). By the last frame
                     // up to about 45% of pixels are dropped.
