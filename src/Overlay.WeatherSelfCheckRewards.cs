@@ -5,15 +5,11 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.IO;
-using System.Media;
 using System.Text;
 using System.Windows.Forms;
 
 namespace PortailBureau
 {
-    // ================================================================
-    //                          OVERLAY PRINCIPAL
-    // ================================================================
     partial class Overlay : Form
     {
         // ---------------- FX MÉTÉO ----------------
