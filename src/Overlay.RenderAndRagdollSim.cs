@@ -472,10 +472,10 @@ namespace PortailBureau
                     pt.C = Color.FromArgb(170, m.Torso.R, m.Torso.G, m.Torso.B);
                     parts.Add(pt);
                 }
-                int tip = rnd.Next(11);
-                if (m.Fx == 4 && rnd.NextDouble() < dt * 5) AddBit(r.X[tip], r.Y[tip], 0, 40, Rgba(90, 170, 255, 220), 4, 1, 0.8);
-                if (m.Fx == 6 && rnd.NextDouble() < dt * 12) AddBit(r.X[tip], r.Y[tip], (rnd.NextDouble() * 2 - 1) * 40, -60 - rnd.NextDouble() * 80, rnd.Next(2) == 0 ? Rgb(255, 200, 60) : Rgb(255, 120, 20), 3 + rnd.Next(3), -0.05, 0.6);
-                if (m.Fx == 2 && sp > 500 && rnd.NextDouble() < dt * 20) AddBit(r.X[tip], r.Y[tip], 0, 0, m.Dark, 3, 1, 0.7);
+                int joint = rnd.Next(11);
+                if (m.Fx == 4 && rnd.NextDouble() < dt * 5) AddBit(r.X[joint], r.Y[joint], 0, 40, Rgba(90, 170, 255, 220), 4, 1, 0.8);
+                if (m.Fx == 6 && rnd.NextDouble() < dt * 12) AddBit(r.X[joint], r.Y[joint], (rnd.NextDouble() * 2 - 1) * 40, -60 - rnd.NextDouble() * 80, rnd.Next(2) == 0 ? Rgb(255, 200, 60) : Rgb(255, 120, 20), 3 + rnd.Next(3), -0.05, 0.6);
+                if (m.Fx == 2 && sp > 500 && rnd.NextDouble() < dt * 20) AddBit(r.X[joint], r.Y[joint], 0, 0, m.Dark, 3, 1, 0.7);
                 if (challenge) HitTarget(r.X[2], r.Y[2]);
                 // Ragdolls far below the screen or flung far above are removed.
                 if (r.Y[2] > H + 400 || r.Y[2] < -3000) r.Dead = true;

@@ -19,12 +19,12 @@ namespace PortailBureau
             if (r.Dead || r.Loops < 2 || time - r.LastTp > 1.2) continue;
             double v = r.Speed();
             string s = "x" + r.Loops + "   " + ((int)(v / 10)) + " km/h" + (v > MAXV * 0.97 ? "   VITESSE MAX !" : "");
-            SizeF m = g.MeasureString(s, fontB);
+            SizeF ts = g.MeasureString(s, fontB);
             // The label is clamped 4 px inside the screen horizontally and kept above floorY - 30.
-            float x = (float)Math.Max(4, Math.Min(W - m.Width - 4, r.X[0] - m.Width / 2));
+            float x = (float)Math.Max(4, Math.Min(W - ts.Width - 4, r.X[0] - ts.Width / 2));
             float y = (float)Math.Max(4, Math.Min(floorY - 30, r.Y[0] - 45));
             br.Color = Color.FromArgb(170, 0, 0, 0);
-            g.FillRectangle(br, x - 5, y - 2, m.Width + 10, m.Height + 4);
+            g.FillRectangle(br, x - 5, y - 2, ts.Width + 10, ts.Height + 4);
             br.Color = v > MAXV * 0.97 ? Rgb(255, 120, 60) : Rgb(255, 230, 120);
             g.DrawString(s, fontB, br, x, y);
         }
@@ -310,7 +310,6 @@ namespace PortailBureau
         if (t < 1) t = 10; if (t > 10) t = 1; curTile = t;
         ShowToast("Bloc : " + TileNames[t] + "   -   clic gauche : poser   clic droit : casser");
     }
-    static Color Cc(int r, int g, int b) { return Color.FromArgb(r, g, b); }
 
     void BuildTileSprites()
     {
@@ -325,10 +324,10 @@ namespace PortailBureau
                     Color c = Color.Transparent; bool edge = x == 0 || y == 0 || x == 9 || y == 9;
                     switch (t)
                     {
-                        case 1: { int v = 118 + r.Next(30); c = Cc(v, v, v + 4); if (r.Next(9) == 0) c = Cc(88, 88, 92); if (edge) c = Sprites.Shade(c, 0.8); }
+                        case 1: { int v = 118 + r.Next(30); c = Rgb(v, v, v + 4); if (r.Next(9) == 0) c = Rgb(88, 88, 92); if (edge) c = Sprites.Shade(c, 0.8); }
                             break;
-                        case 2: c = y % 3 == 2 ? Cc(120, 84, 46) : Cc(176 + r.Next(14), 128 + r.Next(10), 72);
-                            if ((x == 1 || x == 8) && y % 3 == 1) c = Cc(90, 90, 90);
+                        case 2: c = y % 3 == 2 ? Rgb(120, 84, 46) : Rgb(176 + r.Next(14), 128 + r.Next(10), 72);
+                            if ((x == 1 || x == 8) && y % 3 == 1) c = Rgb(90, 90, 90);
                             break;
                         case 3: c = edge ? Color.FromArgb(230, 235, 250, 255) : Color.FromArgb(70, 190, 230, 255);
                             if (x == y + 2 || x == y + 3) c = Color.FromArgb(170, 255, 255, 255);
@@ -341,28 +340,28 @@ namespace PortailBureau
                             if (x == 2 && y == 2) c = Color.FromArgb(230, 220, 255, 210);
                             if (edge) c = Color.FromArgb(230, 60, 150, 45);
                             break;
-                        case 6: c = y <= 2 ? (x / 2 % 2 == 0 ? Cc(225, 50, 50) : Cc(245, 245, 245)) : (y >= 8 ? Cc(50, 50, 55) : (x == 2 || x == 7 ? Cc(170, 170, 180) : Color.Transparent));
-                            if (y > 2 && y < 8 && (x == 2 || x == 7) && y % 2 == 0) c = Cc(110, 110, 120);
+                        case 6: c = y <= 2 ? (x / 2 % 2 == 0 ? Rgb(225, 50, 50) : Rgb(245, 245, 245)) : (y >= 8 ? Rgb(50, 50, 55) : (x == 2 || x == 7 ? Rgb(170, 170, 180) : Color.Transparent));
+                            if (y > 2 && y < 8 && (x == 2 || x == 7) && y % 2 == 0) c = Rgb(110, 110, 120);
                             break;
                         case 7: case 8:
-                            c = (y <= 1 || y >= 8) ? Cc(55, 55, 60) : Cc(80, 80, 88);
-                            if (y == 0 || y == 9) c = Cc(150, 150, 160);
+                            c = (y <= 1 || y >= 8) ? Rgb(55, 55, 60) : Rgb(80, 80, 88);
+                            if (y == 0 || y == 9) c = Rgb(150, 150, 160);
                             {
                                 int dir = t == 7 ? (9 - x) : x;
-                                if (y >= 2 && y <= 7 && (dir - Math.Abs(y - 4.5)) > 3 && (dir - Math.Abs(y - 4.5)) < 5.2) c = Cc(250, 200, 40);
+                                if (y >= 2 && y <= 7 && (dir - Math.Abs(y - 4.5)) > 3 && (dir - Math.Abs(y - 4.5)) < 5.2) c = Rgb(250, 200, 40);
                             }
                             break;
                         case 9:
-                            c = edge ? Cc(90, 95, 105) : Cc(150, 155, 165);
+                            c = edge ? Rgb(90, 95, 105) : Rgb(150, 155, 165);
                             {
                                 double dd = Math.Sqrt((x - 4.5) * (x - 4.5) + (y - 4.5) * (y - 4.5));
-                                if (dd < 3.6 && !edge) c = Cc(45, 48, 55);
+                                if (dd < 3.6 && !edge) c = Rgb(45, 48, 55);
                             }
                             break;
                         case 10:
-                            c = y >= 6 ? Cc(130 + r.Next(20), 130, 134) : Color.Transparent;
-                            if (x >= 2 && x <= 7 && y >= 3 && y <= 5) c = y == 3 ? Cc(255, 90, 80) : Cc(210, 35, 35);
-                            if (y == 9) c = Cc(95, 95, 100);
+                            c = y >= 6 ? Rgb(130 + r.Next(20), 130, 134) : Color.Transparent;
+                            if (x >= 2 && x <= 7 && y >= 3 && y <= 5) c = y == 3 ? Rgb(255, 90, 80) : Rgb(210, 35, 35);
+                            if (y == 9) c = Rgb(95, 95, 100);
                             break;
                     }
                     bmp.SetPixel(x, y, c);
@@ -374,15 +373,15 @@ namespace PortailBureau
     {
         switch (t)
         {
-            case 1: return Cc(130, 130, 135);
-            case 2: return Cc(176, 128, 72);
-            case 3: return Cc(200, 235, 255);
-            case 4: return Cc(170, 215, 255);
-            case 5: return Cc(110, 220, 90);
-            case 6: return Cc(225, 50, 50);
-            case 7: case 8: return Cc(80, 80, 88);
-            case 9: return Cc(150, 155, 165);
-            default: return Cc(210, 35, 35);
+            case 1: return Rgb(130, 130, 135);
+            case 2: return Rgb(176, 128, 72);
+            case 3: return Rgb(200, 235, 255);
+            case 4: return Rgb(170, 215, 255);
+            case 5: return Rgb(110, 220, 90);
+            case 6: return Rgb(225, 50, 50);
+            case 7: case 8: return Rgb(80, 80, 88);
+            case 9: return Rgb(150, 155, 165);
+            default: return Rgb(210, 35, 35);
         }
     }
 
